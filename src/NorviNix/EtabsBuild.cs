@@ -139,7 +139,7 @@ namespace NorviNix
                                    .OfCategory(BuiltInCategory.OST_StructuralFraming).ToElements()))
             {
                 string mk = el.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? "";
-                if (mk.StartsWith("Seldezo ETABS:")) existing[mk.Substring(12)] = el;
+                if (mk.StartsWith("Seldezo ETABS:")) existing[mk.Substring(14)] = el;
             }
 
             var map = new Dictionary<string, string>();
@@ -243,7 +243,7 @@ namespace NorviNix
                 foreach (var el in new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).ToElements())
                 {
                     string mk = el.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? "";
-                    if (mk.StartsWith("Seldezo ETABS:")) existSol[mk.Substring(12)] = el;
+                    if (mk.StartsWith("Seldezo ETABS:")) existSol[mk.Substring(14)] = el;
                 }
 
                 // formas sin familia cargada (se crearon como sólidos): se avisan al final

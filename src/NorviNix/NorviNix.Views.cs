@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Autodesk.Revit.Creation;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Structure;
@@ -158,7 +157,7 @@ public static partial class Views
                     {
                         if (si < above.Count && !string.IsNullOrEmpty(above[si]))
                         {
-                            (string ab1, string ab2) = ks(above[si]);
+                            (string ab1, string ab2) = Bilingue(above[si]);
                             seg.Above = ab1; if (ab2 != "") seg.Below = ab2;
                         }
                         si++;
@@ -166,7 +165,7 @@ public static partial class Views
                 }
                 else if (above.Count > 0 && !string.IsNullOrEmpty(above[0]))
                 {
-                    (string one, string two) = ks(above[0]);
+                    (string one, string two) = Bilingue(above[0]);
                     d.Above = one; if (two != "") d.Below = two;
                 }
             }

@@ -122,6 +122,15 @@ public static partial class Views
                     // Vistas auxiliares para definir las plantillas; se borran
                     // al terminar.
                     var made = new List<View>();
+                    // Plantilla desde una planta auxiliar; con refresh se rehace la existente.
+                    void DefTpl(Action<View> set, string name)
+                    {
+                        var old = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().FirstOrDefault(x => x.IsTemplate && x.Name == name);
+                        if (old != null && !refresh) return;
+                        if (old != null) doc.Delete(old.Id);
+                        var v = ViewPlan.Create(doc, vft.Id, lvl.Id);
+                        made.Add(v); set(v); EnsureTemplate(cx, v, name);
+                    }
                     DefTpl(v => EnableCats(v, new HashSet<int>()), TplPlan);
                     DefTpl(v => EnableCats(v, new HashSet<int> { FoundCat }), TplFound);
                     DefTpl(v => EnableCats(v, new HashSet<int> { FoundCat }), TplFoundType);

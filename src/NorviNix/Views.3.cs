@@ -23,7 +23,7 @@ namespace NorviNix
             string tit = string.IsNullOrWhiteSpace(rq.ConfTitle) ? "DETALLE TÍPICO DE CASTILLOS Y DALAS" : rq.ConfTitle;
             v.Scale = 1;
             Title(v, tit);
-            var gConc = SeldezoLine(doc, "Seldezo tabla", 2, new Color(0, 0, 0)), gHoop = SeldezoLine(doc, "Seldezo estribo", 1, new Color(0, 0, 0));
+            GraphicsStyle gConc = SeldezoLine(doc, "Seldezo tabla", 2, new Color(0, 0, 0)), gHoop = SeldezoLine(doc, "Seldezo estribo", 1, new Color(0, 0, 0));
             var solid = SolidRegion(doc);
 
             // layout en hoja en mm; P convierte a pies

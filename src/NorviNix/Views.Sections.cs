@@ -33,7 +33,7 @@ public static partial class Views
                  HorizontalTextAlignment.Left, VerticalTextAlignment.Top);
 
         Note(cx, v, f.W((hb.X0 + hb.X1) / 2, hb.Y0 - 4 * k), mark,
-             HorizontalTextAlignment.Center, VerticalTextAlignment.Top, bold: cx.Mark);
+             HorizontalTextAlignment.Center, VerticalTextAlignment.Top, cx.Mark);
              
         DimSize(cx, v, host, horizontal: true, off: 8, top: true);
         DimSize(cx, v, host, horizontal: false, off: 8);

@@ -1,3 +1,4 @@
+using System.IO;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
@@ -211,6 +212,19 @@ public static partial class Views
         cx.General.Add(v);
         result.Add(v);
         return result;
+
+        // niveles cuya cota cae dentro del alto del corte
+        bool InViewRange(Level l) => f.L(new XYZ(origin.X, origin.Y, l.Elevation)).Y is var y && y >= f.Y0 && y <= f.Y1;
+        // cota vertical encadenada entre niveles, en la x dada de la vista
+        void LevelDims(IList<Level> ls, double x)
+        {
+            var ra = new ReferenceArray();
+            foreach (var l in ls) ra.Append(new Reference(l));
+            double ya = f.L(new XYZ(origin.X, origin.Y, ls[0].Elevation)).Y, yb = f.L(new XYZ(origin.X, origin.Y, ls[^1].Elevation)).Y;
+            var ln = Line.CreateBound(f.W(x, ya - 1), f.W(x, yb + 1));
+            try { if ((cx.Dim is not null ? doc.Create.NewDimension(v, ln, ra, cx.Dim) : doc.Create.NewDimension(v, ln, ra)) is not null) cx.Res.Dims++; }
+            catch { }
+        }
     }
     public static string PreviewDir =>
         Path.Combine(Path.GetTempPath(), "seldezo-prev");

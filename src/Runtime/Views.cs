@@ -98,7 +98,7 @@ namespace NorviNix
             foreach (SlabRep rp in it.Reps ?? new System.Collections.Generic.List<SlabRep>())
             {
                 if (rp.Pts == null || rp.Pts.Count < 2) continue;
-                var pv = rp.Pts.Select(p => M(cx, p)).ToList(); // puntos a unidades internas
+                var pv = rp.Pts.Select(p => Pt(p)).ToList(); // puntos a unidades internas
                 GraphicsStyle Gs = rp.Kind == "bot" ? BOT : REP;
                 for (int k = 0; k + 1 < pv.Count; k++) DLine(cx, call, f.W(pv[k].X, pv[k].Y), f.W(pv[k + 1].X, pv[k + 1].Y), Gs); // REP: sólido · BOT: DASH
                 // mayor tramo recto del camino: ahí cuelga la etiqueta y se miden los anclajes
@@ -109,7 +109,7 @@ namespace NorviNix
                 if (rp.Kind == "bas" && rp.Axis != null && rp.Axis.Count == 2)
                 {
                     // cota del gancho: perpendicular al tramo, marca en cada pata y en la esquina de la zanca
-                    XYZ m0 = M(cx, rp.Axis[0]), m1 = M(cx, rp.Axis[1]); // dos puntos del bastón a unidades internas
+                    XYZ m0 = Pt(rp.Axis[0]), m1 = Pt(rp.Axis[1]); // dos puntos del bastón a unidades internas
                     XYZ u = (pb - pa).Normalize();
                     XYZ vRow = new XYZ(-u.Y, u.X, 0); // normal al tramo
                     XYZ v0 = m1 - m0;
@@ -147,7 +147,7 @@ namespace NorviNix
             foreach (var hp in it.Holes ?? new System.Collections.Generic.List<System.Collections.Generic.List<double[]>>())
             {
                 if (hp.Count < 3) continue;
-                var pts = hp.Select(p => M(cx, p)).ToList();
+                var pts = hp.Select(p => Pt(p)).ToList();
                 double x1 = pts.Min(p => p.X), x2 = pts.Max(p => p.X);
                 double yb1 = pts.Min(p => p.Y), yb2 = pts.Max(p => p.Y);
                 DLine(cx, call, f.W(x1, yb1), f.W(x2, yb2), null);
@@ -158,7 +158,7 @@ namespace NorviNix
         }
 
         /// <summary>GraphicsStyle propio del pack; ajusta grosor/color y, si se pide, patrón. null si la API se queda corta.</summary>
-        static GraphicsStyle SeldezoLine(Document doc, string name, int weight, Color c, string pattern)
+        static GraphicsStyle SeldezoLine(Document doc, string name, int weight, Color c, string pattern = null)
         {
             try
             {
@@ -183,7 +183,7 @@ namespace NorviNix
         /// </summary>
         static void GridDims(Ctx cx, View v, Frame f, (double minx, double maxx, double miny, double maxy) hb)
         {
-            Document doc = cx.Doc; double s = f.K;
+            Document doc = cx.Doc; double s = f.K; var e = new ej { cx = cx, doc = doc, v = v };
             var vx = new System.Collections.Generic.List<(double X, Grid G)>();
             var vy = new System.Collections.Generic.List<(double Y, Grid G)>();
             foreach (Grid g in new FilteredElementCollector(doc, v.Id).OfClass(typeof(Grid)).Cast<Grid>())
@@ -194,8 +194,8 @@ namespace NorviNix
                 else if (Math.Abs(d.Y) < 0.1 && a.Y > hb.miny - 2 && a.Y < hb.maxy + 2) vy.Add((a.Y, g));
             }
             // ejes verticales acotados por encima de la caja, horizontales a su izquierda
-            if (vx.Count >= 2) { double yd = hb.maxy + 9 * s; Chain(cx, v, f, vx.OrderBy(q => q.X).Select(q => q.G), Line.CreateBound(f.W(hb.minx - 1, yd), f.W(hb.maxx + 1, yd))); }
-            if (vy.Count >= 2) { double xd = hb.minx - 9 * s; Chain(cx, v, f, vy.OrderBy(q => q.Y).Select(q => q.G), Line.CreateBound(f.W(xd, hb.miny - 1), f.W(xd, hb.maxy + 1))); }
+            if (vx.Count >= 2) { double yd = hb.maxy + 9 * s; GridDim(vx.OrderBy(q => q.X).Select(q => q.G), Line.CreateBound(f.W(hb.minx - 1, yd), f.W(hb.maxx + 1, yd)), ref e); }
+            if (vy.Count >= 2) { double xd = hb.minx - 9 * s; GridDim(vy.OrderBy(q => q.Y).Select(q => q.G), Line.CreateBound(f.W(xd, hb.miny - 1), f.W(xd, hb.maxy + 1)), ref e); }
         }
 
         /// <summary>Tabla de dibujo: rejilla de detail_lines + TextNote por celda (no hay

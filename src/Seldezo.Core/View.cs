@@ -102,6 +102,15 @@ public class ViewRequest
     public string Log { get; set; }
 }
 
+// Ajuste a mano de una vista: escala, título en hoja y posición en su hoja (mm).
+public class PlanOverride
+{
+    public string View { get; set; }
+    public int Scale { get; set; }
+    public string Title { get; set; }
+    public double[] At { get; set; }
+}
+
 public class MarkItem
 {
     public string Uid { get; set; }
@@ -118,4 +127,15 @@ public class ViewResult
     public List<string> Sheets { get; set; } = new();
     public int Tags { get; set; }
     public int Dims { get; set; }
+}
+
+public class PreviewResult
+{
+    public bool Ok { get; set; }
+    public List<string> Errors { get; set; } = new();
+    public List<string> Warnings { get; set; } = new();
+    public List<string> Sheets { get; set; } = new();
+    public int Tags { get; set; }
+    public int Dims { get; set; }
+    public double Seconds { get; set; }
 }

@@ -100,7 +100,8 @@ namespace NorviNix
 
             ViewSheet AddSheet(string name, int k)
             {
-                ViewSheet s = ViewSheet.Create(doc, NoTitleViewport(doc));
+                ViewSheet s = ViewSheet.Create(doc, cx.TitleBlock);
+                Params.Set(s, Params.Hoja, curKey);                  // marca de hoja de Seldezo
                 s.Name = name;
                 s.SheetNumber = Bump(SheetNoRule(cx, SeriesOf(curKey), curKey, curKey), n++);
                 made.Add((curKey, k, s));

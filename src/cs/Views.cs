@@ -33,14 +33,15 @@ namespace NorviNix
         private const string TplRebar = "Seldezo · Armado";
         private const string LegendFound = "Seldezo · Leyenda de cimentación";
         // Paleta por tipo para la cimentación.
-        private static readonly Color[] FoundPalette;
+        private static readonly Color[] FoundPalette = { new Color(230, 126, 34), new Color(52, 152, 219), new Color(46, 204, 113),
+            new Color(155, 89, 182), new Color(241, 196, 15), new Color(231, 76, 60), new Color(26, 188, 156), new Color(149, 165, 166) };
         private const double FT = 30.48, MM = 1.0 / 304.8;   // cm, mm → pies
         private static readonly int[] Scales = { 20, 25, 30, 40, 50, 75, 100, 150, 200, 250, 300 };
         private static string Rot;
         private static ElementId _solid;
         private static List<(XYZ, XYZ, XYZ, double)> framing;
         private static Document framingDoc;
-        private static readonly string[] KeyOrder;
+        private static readonly string[] KeyOrder = { "notes", "plan", "gsec", "fplan", "foot", "col", "beam", "slab", "conf", "steel" };
 
         // Busca la plantilla por nombre; si no existe la crea desde la vista
         // configurada y deja controlados solo los parámetros de TplControls.

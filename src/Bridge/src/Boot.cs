@@ -204,34 +204,34 @@ public class BridgeServer
                 int.TryParse(req.QueryString["after"], out int after);
                 var (seq, j) = Inbox.Get();
                 return seq > after && j != null ? $"{{\"seq\":{seq},\"snapshot\":{j}}}" : $"{{\"seq\":{seq}}}";
-            case "/api/selection": return Json.Write((Snapshot)(await _revit.Run(app => Snapshot.Current(app), 60000))!);
-            case "/api/all": return Json.Write((Snapshot)(await _revit.Run(app => Snapshot.All(app), 60000))!);
+            case "/api/selection": return Json.Write((Snapshot)(await _revit.Run(app => Extract.FromSelection(app), 60000))!);
+            case "/api/all": return Json.Write((Snapshot)(await _revit.Run(app => Inspect.AllColumns(app), 60000))!);
             case "/api/inspect":
             {
                 var b = Json.Read<Dictionary<string, List<string>>>(body);
                 var uids = b != null && b.TryGetValue("uids", out var u) ? u : new List<string>();
-                return Json.Write(await _revit.Run(_ => Inspect.Elements(uids), 60000));
+                return Json.Write(await _revit.Run(app => Inspect.Rebars(app, uids), 60000));
             }
             case "/api/params":
             {
                 var b = Json.Read<Dictionary<string, List<string>>>(body);
                 var uids = b != null && b.TryGetValue("uids", out var u) ? u : new List<string>();
-                return Json.Write(await _revit.Run(_ => Inspect.Params(uids), 60000));
+                return Json.Write(await _revit.Run(app => Inspect.ParamsOf(app, uids), 60000));
             }
             case "/api/views":
             {
                 var rq = Json.Read<ViewRequest>(body) ?? new ViewRequest();
-                return Json.Write(await _revit.Run(_ => Views.CreateAll(rq), 300000));
+                return Json.Write(await _revit.Run(app => Views.Run(app, rq), 300000));
             }
             case "/api/preview":
             {
                 var rq = Json.Read<ViewRequest>(body) ?? new ViewRequest();
-                return Json.Write(await _revit.Run(_ => Views.Preview(rq), 600000));
+                return Json.Write(await _revit.Run(app => Views.Preview(app, rq), 600000));
             }
             case "/api/dwg":
             {
                 var rq = Json.Read<Export.DwgRequest>(string.IsNullOrWhiteSpace(body) ? "{}" : body) ?? new Export.DwgRequest();
-                return Json.Write(await _revit.Run(_ => Export.Dwg(rq), 600000));
+                return Json.Write(await _revit.Run(app => Export.Dwg(app, rq), 600000));
             }
             case "/api/etabs":
             {
@@ -241,7 +241,7 @@ public class BridgeServer
             case "/api/etabs/build":
             {
                 var rq = Json.Read<EtabsBuild.Request>(body) ?? new EtabsBuild.Request();
-                return Json.Write(await _revit.Run(_ => EtabsBuild.Build(rq), 600000));
+                return Json.Write(await _revit.Run(app => EtabsBuild.Build(app, rq), 600000));
             }
             case "/api/config":                         // leer / guardar la marca (prefijo de parámetros)
                 if (req.HttpMethod == "POST")
@@ -252,7 +252,7 @@ public class BridgeServer
                 }
                 return Json.Write(new Dictionary<string, object?> { ["ok"] = true, ["prefijo"] = Brand.P, ["default"] = "Seldezo" });
             case "/api/templates":
-                return Json.Write(await _revit.Run(_ => Families.Templates(), 120000));
+                return Json.Write(await _revit.Run(app => Families.Templates(app), 120000));
             case "/api/families":
                 return Json.Write(await _revit.Run(_ => Families.Catalog(), 30000));
             case "/api/families/open":
@@ -264,20 +264,20 @@ public class BridgeServer
             case "/api/test/create":
             {
                 var spec = Json.Read<Inspect.TestSpec>(body) ?? new Inspect.TestSpec();
-                return Json.Write(await _revit.Run(_ => Inspect.CreateTest(spec), 60000));
+                return Json.Write(await _revit.Run(app => Inspect.CreateTest(app, spec), 60000));
             }
             case "/api/test/delete":
-                return Json.Write(await _revit.Run(_ => Inspect.DeleteTest(), 60000));
+                return Json.Write(await _revit.Run(app => Inspect.DeleteTest(app), 60000));
             case "/api/apply":
             {
                 var plan = Json.Read<Plan>(body);
-                return Json.Write((ApplyResult)(await _revit.Run(_ => Write.Apply(plan!), 300000))!);
+                return Json.Write((ApplyResult)(await _revit.Run(app => Apply.Run(app, plan!), 300000))!);
             }
             case "/api/select":
             {
                 var sel = Json.Read<SelectRq>(body);
                 var uids = sel?.Uids ?? new List<string>();
-                await _revit.Run(app => Write.SelectByUids(app, uids, sel?.Zoom ?? true), 18000);
+                await _revit.Run(app => { Apply.Select(app, uids, sel?.Zoom ?? true); return null; }, 18000);
                 return "{\"ok\":true}";
             }
             default:
@@ -323,4 +323,39 @@ public class BridgeServer
         res.OutputStream.Write(data, 0, data.Length);
         res.Close();
     }
+}
+
+/// <summary>Arranque del complemento: la cola de Revit con su ExternalEvent, el puente HTTP sobre la
+/// carpeta web junto al complemento, la cinta con los comandos y la bandeja de la selección.</summary>
+public class App : IExternalApplication
+{
+    private BridgeServer? _server;
+
+    public Result OnStartup(UIControlledApplication a)
+    {
+        var revit = new RevitQueue();
+        revit.Event = ExternalEvent.Create(revit);
+        var dir = IOPath.GetDirectoryName(typeof(App).Assembly.Location)!;
+        _server = new BridgeServer(IOPath.Combine(dir, "web"), revit);
+        _server.Start();
+        Inbox.RevitVersion = a.ControlledApplication.VersionNumber;
+        a.ViewActivated += (_, e) => Inbox.DocTitle = e.Document.Title;
+        a.SelectionChanged += (s, e) =>
+        {
+            Inbox.DocTitle = e.GetDocument().Title;
+            try { Inbox.Put(Extract.FromSelection((UIApplication)s!)); } catch { }
+        };
+        a.CreateRibbonTab("Seldezo");
+        var panel = a.CreateRibbonPanel("Seldezo", "Seldezo");
+        foreach (var (cmd, text) in new[]
+        {
+            (typeof(ConvertCommand), "Convertir parecidos"), (typeof(ColorCommand), "Colorear"),
+            (typeof(RebarCommand), "Acero"), (typeof(Rebar3DCommand), "Acero 3D"), (typeof(UnarmedCommand), "Sin armar"),
+            (typeof(JoinCommand), "Unir"), (typeof(ParamsCommand), "Parámetros"), (typeof(SelectCommand), "Seleccionar"),
+        })
+            panel.AddItem(new PushButtonData(cmd.Name, text, typeof(App).Assembly.Location, cmd.FullName));
+        return Result.Succeeded;
+    }
+
+    public Result OnShutdown(UIControlledApplication a) { _server?.Stop(); return Result.Succeeded; }
 }

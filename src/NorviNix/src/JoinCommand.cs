@@ -27,7 +27,7 @@ namespace NorviNix
                 [BuiltInCategory.OST_Walls] = "Muros", [BuiltInCategory.OST_Floors] = "Losas",
             };
             var order = new ListBox { Height = 120, BorderBrush = Ui.Line };
-            foreach (var c in Tools.JoinOrder)
+            foreach (var c in names.Keys)
                 order.Items.Add(new CheckBox { Content = names[c], Tag = c, IsChecked = true, Margin = new Thickness(2) });
             var up = Ui.Btn("↑", false); var down = Ui.Btn("↓", false);
             up.MinWidth = down.MinWidth = 34;

@@ -21,8 +21,8 @@ namespace NorviNix
             var w = Ui.Win("Parámetros", 500, 470);
             var (root, btns, status) = Ui.Frame(w);
             root.Children.Add(Ui.Note($"{ids.Count} elemento(s) seleccionado(s)."));
-            var editables = Tools.ParamNames(doc, ids, editableOnly: true);
-            var readable = Tools.ParamNames(doc, ids, editableOnly: false);
+            var editables = Tools.ParamNames(doc, ids, writableOnly: true);
+            var readable = Tools.ParamNames(doc, ids, writableOnly: false);
             var prm = Ui.Combo(editables, editables.Contains("Comentarios") ? "Comentarios" : (editables.Contains("Comments") ? "Comments" : null), true, 260);
             root.Children.Add(Ui.H("Parámetro a llenar"));
             root.Children.Add(Ui.Row(prm));

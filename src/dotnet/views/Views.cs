@@ -159,11 +159,11 @@ namespace NorviNix
         {
             var tbs = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol))
                 .OfCategory(BuiltInCategory.OST_TitleBlocks).Cast<FamilySymbol>().ToList();
-            FamilySymbol tb = !string.IsNullOrWhiteSpace(q) ? tbs.FirstOrDefault(f => kq(f, q)) : null;
-            tb ??= tbs.FirstOrDefault(f => kq(f, "Concreto") && kq(f, "S&A"))
-                ?? tbs.FirstOrDefault(f => kq(f, "S&A") && !kq(f, "Acero"))
-                ?? tbs.FirstOrDefault(f => kq(f, "S&A"))
-                ?? tbs.FirstOrDefault(f => kq(f, "Concreto"))
+            FamilySymbol tb = !string.IsNullOrWhiteSpace(q) ? tbs.FirstOrDefault(f => SymbolHas(f, q)) : null;
+            tb ??= tbs.FirstOrDefault(f => SymbolHas(f, "Concreto") && SymbolHas(f, "S&A"))
+                ?? tbs.FirstOrDefault(f => SymbolHas(f, "S&A") && !SymbolHas(f, "Acero"))
+                ?? tbs.FirstOrDefault(f => SymbolHas(f, "S&A"))
+                ?? tbs.FirstOrDefault(f => SymbolHas(f, "Concreto"))
                 ?? tbs.FirstOrDefault();
             if (tb == null) { res.Warnings.Add("No hay cuadro de rótulo cargado: las hojas van sin él."); return ElementId.InvalidElementId; }
             res.Warnings.Add($"Cajetín: {tb.FamilyName} : {tb.Name}.");

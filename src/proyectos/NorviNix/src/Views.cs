@@ -135,7 +135,7 @@ public static partial class Views
     /// el total de la columna y el formato de sus unidades. Devuelve null si
     /// el parámetro no está entre los campos que la categoría deja listar.
     /// </summary>
-    static ScheduleField AddField(BuiltInParameter bip, string head, bool total = false, ForgeTypeId unit = null, double acc = 1.0, ey e = default)
+    static ScheduleField AddField(BuiltInParameter bip, string head, bool total = false, ForgeTypeId unit = null, double acc = 1.0, ScheduleHelper e = default)
     {
         var fd = e.fields.FirstOrDefault(x => x.ParameterId == new ElementId(bip));
         if (fd == null) return null;
@@ -157,7 +157,7 @@ public static partial class Views
     /// Campo de un listado que la categoría puede no admitir: si no está,
     /// devuelve null y el resto del listado sigue adelante.
     /// </summary>
-    static ScheduleField TryField(BuiltInParameter bip, string head, bool total, ref fb f)
+    static ScheduleField TryField(BuiltInParameter bip, string head, bool total, ref ScheduleHelper f)
     {
         var fd = f.fields.FirstOrDefault(x => x.ParameterId == new ElementId(bip));
         if (fd == null) return null;
