@@ -35,6 +35,7 @@ public static class Model
             doc.LoadFamily(f, out var fam);
             var s = (FamilySymbol)doc.GetElement(fam.GetFamilySymbolIds().First());
             s.Activate();
+            s.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM)?.Set(mat == "Steel" ? acero.Id : conc.Id);
             return s;
         }
         string Cm(string p, double v) => $"\"{p}\":{v * CM}";
@@ -69,7 +70,7 @@ public static class Model
         c2.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).Set("C2");
         var t1 = doc.Create.NewFamilyInstance(Line.CreateBound(new XYZ(0, 0, n2.Elevation), new XYZ(500 * CM, 0, n2.Elevation)), beam, n2, StructuralType.Beam);
         t1.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).Set("T1");
-        var slabType = (FloorType)new FilteredElementCollector(doc).OfClass(typeof(FloorType)).First().Duplicate("Losa 12 cm");
+        var slabType = (FloorType)new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>().First().Duplicate("Losa 12 cm");
         slabType.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 12 * CM, conc.Id));
         var loop = new CurveLoop();
         var p = new[] { new XYZ(0, 0, 0), new XYZ(500 * CM, 0, 0), new XYZ(500 * CM, 400 * CM, 0), new XYZ(0, 400 * CM, 0) };
@@ -85,7 +86,7 @@ public static class Model
 
         ViewFamilyType Vft(ViewFamily f) => new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(v => v.ViewFamily == f);
         foreach (var lv in new[] { n1, n2 }) ViewPlan.Create(doc, Vft(ViewFamily.StructuralPlan).Id, lv.Id).Name = lv.Name;
-        View3D.CreateIsometric(doc, Vft(ViewFamily.ThreeDimensional).Id).Name = "{3D}";
+        View3D.CreateIsometric(doc, Vft(ViewFamily.ThreeDimensional).Id).Name = "3D";
         t.Commit();
         return doc;
     }

@@ -5,7 +5,7 @@ namespace Autodesk.Revit.DB
     public enum BuiltInCategory : long
     {
         INVALID = -1,
-        OST_StructuralColumns = -2000100, OST_StructuralFraming, OST_StructuralFoundation, OST_Floors, OST_Walls,
+        OST_StructuralColumns = -2000100, OST_StructuralFoundation, OST_Floors, OST_Walls,
         OST_Columns, OST_GenericModel, OST_Mass, OST_Doors, OST_Windows, OST_Ceilings, OST_Roofs, OST_Stairs,
         OST_CurtainWallMullions, OST_CurtainWallPanels, OST_DuctCurves, OST_PipeCurves, OST_ConduitCurves, OST_Conduit,
         OST_CableTray, OST_Rebar, OST_AreaRein, OST_PathRein, OST_FabricAreas, OST_FabricSheets, OST_FabricWireSchedule,
@@ -15,19 +15,22 @@ namespace Autodesk.Revit.DB
         OST_TextNotes, OST_Dimensions, OST_DetailComponents, OST_Materials, OST_Schedules, OST_ScheduleGraphics,
         OST_RvtLinks, OST_ProjectInformation, OST_GenericAnnotation, OST_SectionBox, OST_Cameras, OST_Elev, OST_Sections,
         OST_Callouts, OST_SectionHeads, OST_ReferenceLines, OST_CLines, OST_IOSModelGroups,
+        OST_Furniture, OST_Casework, OST_PlumbingFixtures, OST_Railings,
+        // Los números que el complemento escribe tal cual (p. ej. «armazón estructural»).
+        OST_StructuralFraming = -2001320,
     }
 
     public enum BuiltInParameter : long
     {
         INVALID = -1,
-        ALL_MODEL_INSTANCE_COMMENTS = -1000100, ALL_MODEL_MARK, ALL_MODEL_TYPE_MARK, ALL_MODEL_TYPE_NAME, ALL_MODEL_FAMILY_NAME,
+        ALL_MODEL_INSTANCE_COMMENTS = -1000100, ALL_MODEL_TYPE_MARK, ALL_MODEL_TYPE_NAME, ALL_MODEL_FAMILY_NAME,
         SYMBOL_NAME_PARAM, ELEM_TYPE_PARAM, DOOR_NUMBER, CLEAR_COVER_BOTTOM, CLEAR_COVER_TOP, CLEAR_COVER_OTHER,
         FAMILY_BASE_LEVEL_PARAM, FAMILY_BASE_LEVEL_OFFSET_PARAM, FAMILY_TOP_LEVEL_PARAM, FAMILY_TOP_LEVEL_OFFSET_PARAM,
         FAMILY_LEVEL_PARAM, INSTANCE_REFERENCE_LEVEL_PARAM, LEVEL_PARAM, LEVEL_ELEV, WALL_BASE_CONSTRAINT, WALL_USER_HEIGHT_PARAM,
         WALL_STRUCTURAL_SIGNIFICANT, FLOOR_ATTR_THICKNESS_PARAM, FLOOR_PARAM_IS_STRUCTURAL, FLOOR_HEIGHTABOVELEVEL_PARAM,
         MATERIAL_ID_PARAM, STRUCTURAL_MATERIAL_PARAM, NUMBER_PARTITION_PARAM,
         PROJECT_NAME, PROJECT_NUMBER, PROJECT_ADDRESS, CLIENT_NAME,
-        REBAR_BAR_DIAMETER, REBAR_ELEM_HOST_MARK, REBAR_ELEM_QUANTITY_OF_BARS, REBAR_ELEM_TOTAL_LENGTH, REBAR_SHAPE_MARK,
+        REBAR_SHAPE_MARK,
         REBAR_SYSTEM_ACTIVE_TOP_DIR_1, REBAR_SYSTEM_ACTIVE_TOP_DIR_2, REBAR_SYSTEM_ACTIVE_BOTTOM_DIR_1, REBAR_SYSTEM_ACTIVE_BOTTOM_DIR_2,
         REBAR_SYSTEM_BAR_TYPE_TOP_DIR_1, REBAR_SYSTEM_BAR_TYPE_TOP_DIR_2, REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_1, REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_2,
         REBAR_SYSTEM_SPACING_TOP_DIR_1, REBAR_SYSTEM_SPACING_TOP_DIR_2, REBAR_SYSTEM_SPACING_BOTTOM_DIR_1, REBAR_SYSTEM_SPACING_BOTTOM_DIR_2,
@@ -38,6 +41,11 @@ namespace Autodesk.Revit.DB
         GRAPHIC_DISPLAY_OPTIONS_MODEL, GRAPHIC_DISPLAY_OPTIONS_SHADOWS, GRAPHIC_DISPLAY_OPTIONS_SKETCHY_LINES,
         TEXT_BACKGROUND, TEXT_BOX_VISIBILITY, TEXT_DIST_TO_LINE, TEXT_FONT, TEXT_SIZE, TEXT_STYLE_BOLD, TEXT_WIDTH_SCALE,
         LEADER_ARROWHEAD, LEADER_OFFSET_SHEET,
+        SHEET_WIDTH, SHEET_HEIGHT,
+        VIEWPORT_ATTR_SHOW_LABEL = -1005251,
+        // Los números que las tablas de armado del complemento escriben tal cual, por su encabezado.
+        ALL_MODEL_MARK = -1010106, REBAR_ELEM_HOST_MARK = -1154614, REBAR_BAR_DIAMETER = -1017000, REBAR_SHAPE = -1017015,
+        REBAR_ELEM_LENGTH = -1017016, REBAR_ELEM_QUANTITY_OF_BARS = -1017012, REBAR_ELEM_TOTAL_LENGTH = -1017005,
     }
 
     public enum StorageType { None, Integer, Double, String, ElementId }

@@ -334,6 +334,14 @@ namespace Autodesk.Revit.DB
         public abstract double Area { get; }
         public Reference Reference => Owner == null ? null : new Reference(Owner, this);
         public abstract IList<CurveLoop> GetEdgesAsCurveLoops();
+        public abstract IntersectionResult Project(XYZ p);
+    }
+
+    public class IntersectionResult
+    {
+        public XYZ XYZPoint { get; internal set; }
+        public UV UVPoint { get; internal set; }
+        public double Distance { get; internal set; }
     }
 
     public class PlanarFace : Face
@@ -349,6 +357,25 @@ namespace Autodesk.Revit.DB
         public XYZ XVector { get; }
         public XYZ YVector { get; }
         public XYZ ComputeNormal(UV p) => FaceNormal;
+        /// <summary>La proyección del punto sobre la cara, o null si cae fuera de su contorno.</summary>
+        public override IntersectionResult Project(XYZ p)
+        {
+            var q = p - FaceNormal * (p - Origin).DotProduct(FaceNormal);
+            bool In(List<XYZ> l)
+            {
+                bool inside = false;
+                for (int i = 0, j = l.Count - 1; i < l.Count; j = i++)
+                {
+                    double ui = (l[i] - Origin).DotProduct(XVector), vi = (l[i] - Origin).DotProduct(YVector);
+                    double uj = (l[j] - Origin).DotProduct(XVector), vj = (l[j] - Origin).DotProduct(YVector);
+                    double u = (q - Origin).DotProduct(XVector), v = (q - Origin).DotProduct(YVector);
+                    if ((vi > v) != (vj > v) && u < (uj - ui) * (v - vi) / (vj - vi) + ui) inside = !inside;
+                }
+                return inside;
+            }
+            if (!In(_loops[0]) || _loops.Skip(1).Any(In)) return null;
+            return new IntersectionResult { XYZPoint = q, Distance = p.DistanceTo(q), UVPoint = new UV((q - Origin).DotProduct(XVector), (q - Origin).DotProduct(YVector)) };
+        }
         public override double Area => _loops.Select((l, i) => (i == 0 ? 1 : -1) * Solid.AreaOf(l, FaceNormal)).Sum();
         public override IList<CurveLoop> GetEdgesAsCurveLoops() => _loops.Select(l =>
         {

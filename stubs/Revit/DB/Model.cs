@@ -51,10 +51,17 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Grid : Element
+    /// <summary>Un plano de referencia con trazo propio por vista (ejes).</summary>
+    public abstract class DatumPlane : Element
+    {
+        public Curve Curve => G<Curve>("Curve", null);
+        public IList<Curve> GetCurvesInView(DatumExtentType t, View v) => new List<Curve> { G<Curve>("Curve:" + v.Id.Value, Curve) };
+        public void SetCurveInView(DatumExtentType t, View v, Curve c) => S("Curve:" + v.Id.Value, c);
+    }
+
+    public class Grid : DatumPlane
     {
         internal Grid() { Bic = BuiltInCategory.OST_Grids; }
-        public Curve Curve => G<Curve>("Curve", null);
         public static Grid Create(Document doc, Line line)
         {
             var g = new Grid();
@@ -72,8 +79,6 @@ namespace Autodesk.Revit.DB
                 base.Name = value;
             }
         }
-        public IList<Curve> GetCurvesInView(DatumExtentType t, View v) => new List<Curve> { G<Curve>("Curve:" + v.Id.Value, Curve) };
-        public void SetCurveInView(DatumExtentType t, View v, Curve c) => S("Curve:" + v.Id.Value, c);
         internal override List<GeometryObject> Geometry(Options o) => new() { Curve };
     }
 

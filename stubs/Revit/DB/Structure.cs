@@ -116,7 +116,8 @@ namespace Autodesk.Revit.DB.Structure
             r.AddP(BuiltInParameter.REBAR_ELEM_QUANTITY_OF_BARS).Calc = () => r.Quantity;
             r.AddP(BuiltInParameter.REBAR_ELEM_TOTAL_LENGTH).Calc = () => r.TotalLength;
             r.AddP(BuiltInParameter.REBAR_BAR_DIAMETER).Calc = () => r.Bar?.BarNominalDiameter;
-            r.AddP(BuiltInParameter.REBAR_SHAPE_MARK).Calc = () => doc.GetElement(r.GetShapeId())?.Name;
+            r.AddP(BuiltInParameter.REBAR_SHAPE).Calc = () => r.GetShapeId();
+            r.AddP(BuiltInParameter.REBAR_ELEM_LENGTH).Calc = () => r.TotalLength / r.Quantity;
             r.AddP(BuiltInParameter.REBAR_ELEM_HOST_MARK).Calc = () => doc.GetElement(r.GetHostId())?.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
             return doc.Add(r);
         }
