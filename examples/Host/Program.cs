@@ -15,7 +15,7 @@ public sealed class Revit : IDisposable
 {
     public Application App { get; } = new();
     public UIApplication Ui { get; }
-    public Document Doc { get; }
+    public Document Doc => Ui.ActiveUIDocument.Document;
     readonly UIControlledApplication _ctl;
     readonly IExternalApplication _addIn;
     readonly Assembly _asm;
@@ -26,7 +26,7 @@ public sealed class Revit : IDisposable
     public Revit(string dir)
     {
         Ui = new UIApplication(App);
-        Doc = Model.Open(App);
+        var doc = Model.Open(App);
         // Como Revit: el manifiesto dice qué ensamblado, qué clase y qué fabricante.
         var m = XDocument.Load(Path.Combine(dir, "Seldezo.addin")).Root!.Element("AddIn")!;
         _asm = Assembly.LoadFrom(Path.Combine(dir, m.Element("Assembly")!.Value));
@@ -34,10 +34,14 @@ public sealed class Revit : IDisposable
         _addIn = (IExternalApplication)Activator.CreateInstance(_asm.GetType(m.Element("FullClassName")!.Value, true)!)!;
         _ctl = new UIControlledApplication(Ui);
         if (_addIn.OnStartup(_ctl) != Result.Succeeded) throw new InvalidOperationException("El complemento no arrancó.");
-        Ui.Open(Doc, new FilteredElementCollector(Doc).OfClass(typeof(View3D)).Cast<View3D>().First(v => !v.IsTemplate));
+        Open(doc);
         _thread = new Thread(Loop) { IsBackground = true, Name = "Revit" };
         _thread.Start();
     }
+
+    /// <summary>Abre el documento en la interfaz con su vista 3D activa (como Revit al abrir un modelo).</summary>
+    public void Open(Document doc) =>
+        Ui.Open(doc, new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().First(v => !v.IsTemplate));
 
     // El hilo de Revit: los eventos externos pendientes y las órdenes, uno tras otro.
     void Loop()
