@@ -7,6 +7,8 @@ using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Seldezo.Tests;
 
 [CollectionDefinition("revit")]
