@@ -23,7 +23,7 @@ public sealed class Bridge : IDisposable
     internal static void Isolate()
     {
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName);   // GetFolderPath da "" si no existe
     }
 
     public readonly Host.Revit Revit = new(AppContext.BaseDirectory);
