@@ -196,8 +196,7 @@ namespace NorviNix
                 string text = Params.Get(e, Params.Marca)?.AsString();
                 if (string.IsNullOrWhiteSpace(text)) text = e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
                 if (string.IsNullOrWhiteSpace(text)) continue;
-                Note(cx, v, new XYZ(b.Max.X + 0.6 * k, b.Max.Y + 0.6 * k, z), text, HorizontalTextAlignment.Left, VerticalTextAlignment.Middle, cx.Mark);
-                cx.Res.Tags++;
+                Note(cx, v, new XYZ(b.Max.X + 0.6 * k, b.Max.Y + 0.6 * k, z), text, HorizontalTextAlignment.Left, VerticalTextAlignment.Middle, cx.Mark);   // Note ya lo cuenta
             }
             // Cotas de excentricidad de esos mismos elementos respecto a su eje.
             try { EccentricDims(cx, v, f, cols.ToList(), z); }

@@ -24,6 +24,8 @@ public sealed class Bridge : IDisposable
     {
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        // .NET da "" por una carpeta del usuario que no existe: AppData y Documentos existen, como en Windows
+        foreach (var d in new[] { ".config", "Documents" }) Directory.CreateDirectory(Path.Combine(Home, d));
     }
 
     public readonly Host.Revit Revit = new(AppContext.BaseDirectory);

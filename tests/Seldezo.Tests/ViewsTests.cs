@@ -1,0 +1,223 @@
+using System.Net.Http;
+using System.Text.Json;
+using Autodesk.Revit.DB;
+using NorviNix;
+
+namespace Seldezo.Tests;
+
+[Collection("revit")]
+public class ViewsTests
+{
+    readonly Bridge b;
+    public ViewsTests(Bridge b) { this.b = b; }
+
+    // Modelo nuevo con armado (una barra en C1 y otra en T1) y su foto en cm.
+    Snapshot Armed()
+    {
+        b.Fresh();
+        var s = b.On(() => Extract.FromIds(b.Doc, new FilteredElementCollector(b.Doc).WhereElementIsNotElementType().Select(e => e.Id).ToList(), "2026"));
+        var c = s.Columns.First(x => x.Mark == "C1"); var t = s.Beams.Single();
+        double[] P(double[] p, double dx, double dy, double dz) => new[] { p[0] + dx, p[1] + dy, p[2] + dz };
+        var plan = new Plan { Columns = {
+            new PlanColumn { Uid = c.Uid, Tag = c.Mark, Labels = new ElemLabels { Armado = "4#16" }, Sets = { new RebarSet { Mark = "C1-L", Dia = 16, Label = "4#16",
+                Pts = { P(c.Base, 5 - c.B / 2, 5 - c.H / 2, 5), P(c.Base, 5 - c.B / 2, 5 - c.H / 2, c.L - 5) } } } },
+            new PlanColumn { Uid = t.Uid, Tag = t.Mark, Sets = { new RebarSet { Mark = "T1-L", Dia = 16, Label = "2#16", Normal = new[] { 0.0, 0, 1 },
+                Pts = { P(t.A, 25, 5 - t.W / 2, 5 - t.D), P(t.Bpt, -25, 5 - t.W / 2, 5 - t.D) } } } } } };
+        Assert.True(b.On(() => Apply.Run(b.Ui, plan)).Ok);
+        return s;
+    }
+
+    static ViewItem Col(ColumnDto c) => new() { Kind = "col", Tag = c.Mark, Uids = { c.Uid }, O = c.Base, Ax = c.Ax, B = c.B, H = c.H, L = c.L, Cover = 4 };
+    static ViewItem Plan(Snapshot s, string tag, double z) => new()
+    {
+        Kind = "plan", Tag = tag, O = new[] { s.Columns.Min(c => c.Base[0]), s.Columns.Min(c => c.Base[1]), z },
+        E = new[] { s.Columns.Max(c => c.Base[0]), s.Slabs.Max(l => l.Outer.Max(p => p[1])), z }, Uids = s.Columns.Select(c => c.Uid).Concat(s.Beams.Select(x => x.Uid)).ToList(),
+    };
+    // Columna C1, trabe T1 (un corte a media luz), planta general del nivel de la trabe y zapata.
+    static ViewRequest Rq(Snapshot s, SheetSet set = null)
+    {
+        var t = s.Beams.Single(); var f = s.Foundations.Single();
+        return new ViewRequest { SheetSet = set, Items = {
+            Col(s.Columns.First(x => x.Mark == "C1")),
+            new ViewItem { Kind = "beam", Tag = t.Mark, Uids = { t.Uid }, A = t.A, E = t.Bpt, W = t.W, D = t.D, Level = t.Level, Cover = 4,
+                Stations = { t.A.Zip(t.Bpt, (p, q) => (p + q) / 2).ToArray() } },
+            Plan(s, "N2", t.A[2]),
+            new ViewItem { Kind = "foot", Tag = f.Mark, Uids = { f.Uid }, Fc = f.Fc, Cover = 5 } } };
+    }
+
+    List<ViewSheet> Sheets() => b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().ToList());
+    List<string> Placed(ViewSheet sh) => b.On(() => sh.GetAllPlacedViews().Select(i => b.Doc.GetElement(i).Name).ToList());
+    int Count(params Type[] ts) => b.On(() => new FilteredElementCollector(b.Doc).WhereElementIsNotElementType().Count(e => ts.Contains(e.GetType())));
+    List<long> Ids() => b.On(() => new FilteredElementCollector(b.Doc).Select(e => e.Id.Value).OrderBy(i => i).ToList());
+    static T Read<T>(Dictionary<string, object> d, string k) => (T)d[k];
+
+    [Fact]
+    public void Run_gives_each_item_its_views_on_numbered_sheets_counts_its_notes_and_replaces_the_previous_set()
+    {
+        var s = Armed();
+        var rq = Rq(s);
+        var r = b.On(() => Views.Run(b.Ui, rq));
+        Assert.True(r.Ok, string.Join("; ", r.Errors));
+        foreach (var it in rq.Items.Where(i => i.Kind != "plan"))
+            Assert.Contains(r.Views, v => v.StartsWith($"Seldezo {it.Tag} "));
+        Assert.Contains("Seldezo Planta estructural N2", r.Views);
+        Assert.Contains("Seldezo Planta de cimentación", r.Views);
+
+        // una hoja por llave (más la planta de cimentación y el resumen de acero), marcada y numerada por serie
+        var sheets = Sheets();
+        var keys = rq.Items.Select(Views.SheetKey).Append("fplan").Append("steel").ToHashSet();
+        Assert.Equal(keys, sheets.Select(sh => b.On(() => Params.S(sh, Params.Hoja))).ToHashSet());
+        Assert.Equal(r.Sheets.OrderBy(x => x), sheets.Select(sh => sh.SheetNumber + " " + sh.Name).OrderBy(x => x));
+        var prefix = new SheetSet().Prefix;
+        Assert.All(sheets, sh => Assert.Matches("^" + prefix + @"[0-9]\d\d$", sh.SheetNumber));
+        Assert.Equal(r.Views.Where(v => !v.StartsWith("Seldezo ·")).OrderBy(x => x), sheets.SelectMany(Placed).OrderBy(x => x));
+
+        // las cotas y rótulos contados son los que quedaron en el modelo
+        Assert.Equal(Count(typeof(Dimension)), r.Dims);
+        Assert.Equal(Count(typeof(TextNote), typeof(IndependentTag)), r.Tags);
+        Assert.True(r.Dims > 0 && r.Tags > 0);
+
+        var r2 = b.On(() => Views.Run(b.Ui, rq));
+        Assert.True(r2.Ok, string.Join("; ", r2.Errors));
+        Assert.Equal(r.Sheets, r2.Sheets);
+        Assert.Empty(Sheets().Select(x => x.Id).Intersect(sheets.Select(x => x.Id)));
+        Assert.Equal(sheets.Count, Sheets().Count);
+    }
+
+    [Fact]
+    public void Sheets_numbering_follows_prefix_series_explicit_numbers_and_skips_taken_ones()
+    {
+        var s = Armed();
+        const string p = "S-";
+        var taken = p + "101";
+        b.On(() => { using var t = new Transaction(b.Doc, "hoja ajena"); t.Start(); ViewSheet.Create(b.Doc, ElementId.InvalidElementId).SheetNumber = taken; t.Commit(); return 0; });
+        // la trabe trae número: va primero y lo conserva; la columna pide uno ya tomado por otra hoja
+        var set = new SheetSet { Prefix = p, Sheets = { new SheetSpec { Key = "beam:" + s.Beams[0].Level, Number = p + "501", Title = "VIGAS" }, new SheetSpec { Key = "col", Number = taken } } };
+        var r = b.On(() => Views.Run(b.Ui, Rq(s, set)));
+        Assert.Equal(new[] { $"{p}501 VIGAS", $"{taken}a COLUMNAS", $"{p}102 PLANTA N2", $"{p}103 PLANTA DE CIMENTACIÓN", $"{p}502 CIMENTACIÓN", $"{p}601 RESUMEN DE ACERO" }, r.Sheets);
+        Assert.Contains(r.Warnings, w => w.Contains(taken) && w.Contains(taken + "a"));
+
+        // correlativo: prefijo + número, saltando los tomados
+        r = b.On(() => Views.Run(b.Ui, Rq(s, new SheetSet { Prefix = p, Mode = "seq", Sheets = { new SheetSpec { Key = "col", Number = p + "02" } } })));
+        Assert.Equal(Enumerable.Range(1, 6).Select(i => p + i.ToString("00")), r.Sheets.Select(x => x.Split(' ')[0]).OrderBy(x => x));
+    }
+
+    [Fact]
+    public void Sheets_group_the_views_by_SheetKey()
+    {
+        var s = Armed();
+        var rq = new ViewRequest { Items = s.Columns.Select(Col).Append(Plan(s, "N1", 0)).Append(Plan(s, "N2", s.Beams[0].A[2])).ToList() };
+        var r = b.On(() => Views.Run(b.Ui, rq));
+        Assert.True(r.Ok, string.Join("; ", r.Errors));
+        var byKey = Sheets().ToDictionary(sh => b.On(() => Params.S(sh, Params.Hoja)), Placed);
+        Assert.Equal(rq.Items.Select(Views.SheetKey).Append("steel").Distinct().Count(), byKey.Count);
+        Assert.Equal(s.Columns.SelectMany(c => new[] { $"Seldezo {c.Mark} Alzado", $"Seldezo {c.Mark} Corte" }).OrderBy(x => x), byKey["col"].OrderBy(x => x));
+        Assert.Equal(new[] { "Seldezo Planta estructural N1" }, byKey["plan:N1"]);
+        Assert.Equal(new[] { "Seldezo Planta estructural N2" }, byKey["plan:N2"]);
+    }
+
+    [Fact]
+    public void Preview_writes_one_png_per_sheet_served_under_prev_and_leaves_the_model_as_it_was()
+    {
+        var s = Armed();
+        var before = Ids();
+        var p = b.On(() => Views.Preview(b.Ui, Rq(s)));
+        Assert.True(p.Ok, string.Join("; ", p.Errors));
+        Assert.Equal(before, Ids());
+        Assert.Equal(p.Sheets.OrderBy(x => x), Directory.GetFiles(Views.PreviewDir, "*.png").Select(Path.GetFileName).OrderBy(x => x));
+        Assert.Equal(b.On(() => Views.Run(b.Ui, Rq(s))).Sheets.Count, p.Sheets.Count);
+        Assert.True(p.Tags > 0 && p.Dims > 0);
+
+        using var http = new HttpClient();
+        var png = http.GetByteArrayAsync("http://localhost:51791/prev/" + Uri.EscapeDataString(p.Sheets[0])).Result;
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Views.PreviewDir, p.Sheets[0])), png);
+        Assert.Equal(new byte[] { 137, 80, 78, 71 }, png.Take(4));
+    }
+
+    [Fact]
+    public void Dwg_exports_each_Seldezo_sheet_and_without_them_asks_for_the_drawings_first()
+    {
+        var s = Armed();
+        b.On(() => { using var t = new Transaction(b.Doc, "hoja ajena"); t.Start(); ViewSheet.Create(b.Doc, ElementId.InvalidElementId); t.Commit(); return 0; });
+        var none = b.On(() => Export.Dwg(b.Ui, new Export.DwgRequest { Open = false }));
+        Assert.False(Read<bool>(none, "ok"));
+        Assert.Contains("genera los planos primero", Read<string>(none, "error"));
+
+        var r = b.On(() => Views.Run(b.Ui, Rq(s)));
+        var d = b.On(() => Export.Dwg(b.Ui, new Export.DwgRequest { Open = false }));
+        Assert.True(Read<bool>(d, "ok"));
+        var dir = Read<string>(d, "dir");
+        Assert.StartsWith(Bridge.Home, dir);
+        Assert.Equal(r.Sheets.Select(x => x + ".dwg").OrderBy(x => x), Read<List<string>>(d, "files").OrderBy(x => x));
+        Assert.All(Read<List<string>>(d, "files"), f => Assert.True(File.Exists(Path.Combine(dir, f)), f));
+    }
+
+    [Fact]
+    public void Deferred_runs_the_drawing_kinds_on_the_Revit_thread_and_writes_their_results()
+    {
+        var s = Armed();
+        var dir = Directory.CreateTempSubdirectory("diferido").FullName;
+        var rq = Path.Combine(dir, "rq.json");
+        File.WriteAllText(rq, Json.Write(Rq(s)));
+        JsonElement Job(string kind, string inPath)
+        {
+            var outPath = Path.Combine(dir, kind + ".json");
+            Assert.Equal("programado", Deferred.Schedule(kind, inPath, outPath));
+            for (int i = 0; i < 600 && !File.Exists(outPath); i++) Thread.Sleep(50);
+            Thread.Sleep(100);
+            var j = JsonDocument.Parse(File.ReadAllText(outPath)).RootElement;
+            Assert.True(j.GetProperty("ok").GetBoolean(), j.ToString());
+            return j;
+        }
+        int Len(JsonElement j, string k) => j.GetProperty(k).GetArrayLength();
+
+        var v = Job("views", rq);
+        var sheets = v.GetProperty("sheets").EnumerateArray().Select(x => x.GetString()).ToList();
+        Assert.NotEmpty(sheets);
+        Assert.Equal(sheets.Count, Len(Job("preview", rq), "sheets"));
+        Assert.Equal(sheets.Count, Len(Job("dwg", ""), "files"));
+        var pr = Job("print", string.Join(",", sheets.Select(x => x.Split(' ')[0])));
+        Assert.Equal(sheets.Count, pr.GetProperty("files").EnumerateArray().Count(f => f.GetString().EndsWith(".pdf")));
+        Assert.Equal(sheets.Count, pr.GetProperty("files").EnumerateArray().Count(f => f.GetString().EndsWith(".dwg")));
+    }
+
+    [Fact]
+    public void EnsureStandards_makes_the_templates_the_filters_and_the_foundation_legend_once_and_remakes_them_on_refresh()
+    {
+        b.Fresh();
+        var z = b.ByMark("Z1");
+        const string clave = "Z-1";
+        double ndz = -50 / 30.48;
+        b.On(() =>
+        {
+            using var t = new Transaction(b.Doc, "claves"); t.Start();
+            Params.Ensure(b.Doc);
+            b.Doc.GetElement(z.GetTypeId()).get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK)?.Set(clave);
+            Params.Set(z, Params.Clave, clave); Params.Get(z, Params.MarcaZ).Set(ndz);
+            t.Commit(); return 0;
+        });
+        var views = b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(View)).Cast<View>().Where(v => !v.IsTemplate).Select(v => v.Name).ToList());
+        List<(string Name, long Id)> Tpls() => b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(View)).Cast<View>().Where(v => v.IsTemplate).Select(v => (v.Name, v.Id.Value)).OrderBy(x => x.Name).ToList());
+
+        Assert.Empty(b.On(() => Views.EnsureStandards(b.Doc)).Where(x => !x.StartsWith("Se creó la plantilla")));
+        Assert.Equal(new[] { "Seldezo · Armado", "Seldezo · Cimentación por tipo", "Seldezo · Planta de cimentación", "Seldezo · Planta general" }, Tpls().Select(x => x.Name));
+        // zapatas y varillas visibles sólo en las plantillas que las piden
+        var cats = new[] { BuiltInCategory.OST_StructuralFoundation, BuiltInCategory.OST_Rebar }.Select(c => new ElementId(c)).ToList();
+        Assert.Equal(new[] { "10", "01", "01", "11" }, Tpls().Select(x => b.On(() => string.Concat(cats.Select(c => ((View)b.Doc.GetElement(new ElementId(x.Id))).GetCategoryHidden(c) ? "1" : "0")))));
+        var filters = b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(ParameterFilterElement)).Select(f => f.Name).ToList());
+        Assert.Contains("Seldezo · No estructural", filters);
+        Assert.Contains("Seldezo · Zapata " + clave, filters);
+        var legend = b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(ViewDrafting)).Single());
+        Assert.Equal(views.Append(legend.Name).OrderBy(x => x), b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(View)).Cast<View>().Where(v => !v.IsTemplate).Select(v => v.Name).OrderBy(x => x).ToList()));
+        var notes = b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(TextNote)).Cast<TextNote>().Where(n => n.OwnerViewId == legend.Id).Select(n => n.Text).ToList());
+        Assert.Equal(new[] { $"{clave} (NDZ {ndz * 0.3048:+0.00;-0.00} m)" }, notes);
+        Assert.Equal(1, b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(FilledRegion)).Count(r => r.OwnerViewId == legend.Id)));
+
+        var ids = Tpls();
+        b.On(() => Views.EnsureStandards(b.Doc));
+        Assert.Equal(ids, Tpls());
+        b.On(() => Views.EnsureStandards(b.Doc, true));
+        Assert.Equal(ids.Select(x => x.Name), Tpls().Select(x => x.Name));
+        Assert.Empty(Tpls().Select(x => x.Id).Intersect(ids.Select(x => x.Id)));
+    }
+}
