@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text.Json;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using NorviNix;
 
 namespace Seldezo.Tests;
@@ -75,7 +76,23 @@ public class ViewsTests
         // las cotas y rótulos contados son los que quedaron en el modelo
         Assert.Equal(Count(typeof(Dimension)), r.Dims);
         Assert.Equal(Count(typeof(TextNote), typeof(IndependentTag)), r.Tags);
-        Assert.True(r.Dims > 0 && r.Tags > 0);
+        // cada vista de detalle acota su pieza con las medidas de la foto
+        var (c, t, f) = (s.Columns.First(x => x.Mark == "C1"), s.Beams.Single(), s.Foundations.Single());
+        var want = new Dictionary<string, double[]>
+        {
+            [$"Seldezo {c.Mark} Alzado"] = new[] { c.B, c.L }, [$"Seldezo {c.Mark} Corte"] = new[] { c.B, c.H },
+            [$"Seldezo {t.Mark} Alzado"] = new[] { Math.Sqrt(t.A.Zip(t.Bpt, (p, q) => (p - q) * (p - q)).Sum()), t.D }, [$"Seldezo {t.Mark} Corte A"] = new[] { t.W, t.D },
+            [$"Seldezo {f.Mark} Planta"] = new[] { f.Lx, f.Ly }, [$"Seldezo {f.Mark} Corte"] = new[] { f.Lx, f.H },
+        };
+        // y rotula la barra de su pieza con el rótulo de la barra
+        foreach (var (view, host) in new[] { ($"Seldezo {c.Mark} Alzado", c.Uid), ($"Seldezo {t.Mark} Alzado", t.Uid) })
+            Assert.Single(b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
+                .Where(g => b.Doc.GetElement(g.OwnerViewId).Name == view).Select(g => b.Doc.GetElement(g.GetTaggedLocalElementIds().First())).OfType<Rebar>()
+                .Where(rb => rb.GetHostId() == b.Doc.GetElement(host).Id && Params.S(rb, Params.Rotulo) == rb.get_Parameter(Params.EtiquetaGuid).AsString()).ToList()));
+        foreach (var (name, cm) in want)
+            Assert.Equal(cm.Select(x => Math.Round(x, 6)).OrderBy(x => x), b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(Dimension))
+                .Where(d => b.Doc.GetElement(d.OwnerViewId).Name == name).SelectMany(d => d.get_Geometry(new Options()).OfType<Line>())
+                .Select(l => Math.Round(l.Length * 30.48, 6)).OrderBy(x => x).ToList()));
 
         var r2 = b.On(() => Views.Run(b.Ui, rq));
         Assert.True(r2.Ok, string.Join("; ", r2.Errors));
