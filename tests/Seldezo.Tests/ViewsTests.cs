@@ -186,16 +186,16 @@ public class ViewsTests
             Assert.True(j.GetProperty("ok").GetBoolean(), j.ToString());
             return j;
         }
-        int Len(JsonElement j, string k) => j.GetProperty(k).GetArrayLength();
+        List<string> Names(JsonElement j, string k) => j.GetProperty(k).EnumerateArray().Select(x => x.GetString()).ToList();
 
-        var v = Job("views", rq);
-        var sheets = v.GetProperty("sheets").EnumerateArray().Select(x => x.GetString()).ToList();
+        var sheets = Names(Job("views", rq), "sheets");
         Assert.NotEmpty(sheets);
-        Assert.Equal(sheets.Count, Len(Job("preview", rq), "sheets"));
-        Assert.Equal(sheets.Count, Len(Job("dwg", ""), "files"));
-        var pr = Job("print", string.Join(",", sheets.Select(x => x.Split(' ')[0])));
-        Assert.Equal(sheets.Count, pr.GetProperty("files").EnumerateArray().Count(f => f.GetString().EndsWith(".pdf")));
-        Assert.Equal(sheets.Count, pr.GetProperty("files").EnumerateArray().Count(f => f.GetString().EndsWith(".dwg")));
+        var pngs = Names(Job("preview", rq), "sheets");
+        Assert.Equal(sheets.Count, pngs.Count(x => File.Exists(Path.Combine(Views.PreviewDir, x))));
+        Assert.Equal(sheets.Select(x => x + ".dwg").OrderBy(x => x), Names(Job("dwg", ""), "files").OrderBy(x => x));
+        var pr = Names(Job("print", string.Join(",", sheets.Select(x => x.Split(' ')[0]))), "files");
+        Assert.Equal(sheets.Count, pr.Count(f => f.EndsWith(".pdf")));
+        Assert.Equal(sheets.Count, pr.Count(f => f.EndsWith(".dwg")));
     }
 
     [Fact]
