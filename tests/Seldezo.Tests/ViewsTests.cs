@@ -84,15 +84,15 @@ public class ViewsTests
             [$"Seldezo {t.Mark} Alzado"] = new[] { Math.Sqrt(t.A.Zip(t.Bpt, (p, q) => (p - q) * (p - q)).Sum()), t.D }, [$"Seldezo {t.Mark} Corte A"] = new[] { t.W, t.D },
             [$"Seldezo {f.Mark} Planta"] = new[] { f.Lx, f.Ly }, [$"Seldezo {f.Mark} Corte"] = new[] { f.Lx, f.H },
         };
+        foreach (var (name, cm) in want)
+            Assert.Equal(cm.Select(x => Math.Round(x, 6)).OrderBy(x => x), b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(Dimension))
+                .Where(d => b.Doc.GetElement(d.OwnerViewId).Name == name).SelectMany(d => d.get_Geometry(new Options()).OfType<Line>())
+                .Select(l => Math.Round(l.Length * 30.48, 6)).OrderBy(x => x).ToList()));
         // y rotula la barra de su pieza con el rótulo de la barra
         foreach (var (view, host) in new[] { ($"Seldezo {c.Mark} Alzado", c.Uid), ($"Seldezo {t.Mark} Alzado", t.Uid) })
             Assert.Single(b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
                 .Where(g => b.Doc.GetElement(g.OwnerViewId).Name == view).Select(g => b.Doc.GetElement(g.GetTaggedLocalElementIds().First())).OfType<Rebar>()
                 .Where(rb => rb.GetHostId() == b.Doc.GetElement(host).Id && Params.S(rb, Params.Rotulo) == rb.get_Parameter(Params.EtiquetaGuid).AsString()).ToList()));
-        foreach (var (name, cm) in want)
-            Assert.Equal(cm.Select(x => Math.Round(x, 6)).OrderBy(x => x), b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(Dimension))
-                .Where(d => b.Doc.GetElement(d.OwnerViewId).Name == name).SelectMany(d => d.get_Geometry(new Options()).OfType<Line>())
-                .Select(l => Math.Round(l.Length * 30.48, 6)).OrderBy(x => x).ToList()));
 
         var r2 = b.On(() => Views.Run(b.Ui, rq));
         Assert.True(r2.Ok, string.Join("; ", r2.Errors));
@@ -120,6 +120,16 @@ public class ViewsTests
     }
 
     [Fact]
+    public void Sheet_series_by_kind_and_Bump_keeps_the_digits_width_and_suffix()
+    {
+        T Rule<T>(string n) where T : Delegate => typeof(Views).GetMethod(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).CreateDelegate<T>();
+        var series = Rule<Func<string, int>>("SeriesOf");
+        Assert.Equal(new[] { 0, 1, 1, 1, 3, 5, 5, 5, 5, 6 }, new[] { "notes", "plan:N1", "fplan", "slab:L1", "gsec", "foot", "col", "beam:Nivel 2", "conf", "steel" }.Select(series));
+        var bump = Rule<Func<string, int, string>>("Bump");
+        Assert.Equal(new[] { "E-099", "E-100", "A-12b", "X-3" }, new[] { bump("E-099", 0), bump("E-099", 1), bump("A-09b", 3), bump("X", 2) });
+    }
+
+    [Fact]
     public void Sheets_group_the_views_by_SheetKey()
     {
         var s = Armed();
@@ -142,8 +152,8 @@ public class ViewsTests
         Assert.True(p.Ok, string.Join("; ", p.Errors));
         Assert.Equal(before, Ids());
         Assert.Equal(p.Sheets.OrderBy(x => x), Directory.GetFiles(Views.PreviewDir, "*.png").Select(Path.GetFileName).OrderBy(x => x));
-        Assert.Equal(b.On(() => Views.Run(b.Ui, Rq(s))).Sheets.Count, p.Sheets.Count);
-        Assert.True(p.Tags > 0 && p.Dims > 0);
+        var r = b.On(() => Views.Run(b.Ui, Rq(s)));
+        Assert.Equal((r.Sheets.Count, r.Tags, r.Dims), (p.Sheets.Count, p.Tags, p.Dims));
 
         using var http = new HttpClient();
         var png = http.GetByteArrayAsync("http://localhost:51791/prev/" + Uri.EscapeDataString(p.Sheets[0])).Result;
@@ -165,6 +175,7 @@ public class ViewsTests
         Assert.True(Read<bool>(d, "ok"));
         var dir = Read<string>(d, "dir");
         Assert.StartsWith(Bridge.Home, dir);
+        Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), Path.GetFileName(dir));
         Assert.Equal(r.Sheets.Select(x => x + ".dwg").OrderBy(x => x), Read<List<string>>(d, "files").OrderBy(x => x));
         Assert.All(Read<List<string>>(d, "files"), f => Assert.True(File.Exists(Path.Combine(dir, f)), f));
     }
@@ -227,7 +238,7 @@ public class ViewsTests
         var legend = b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(ViewDrafting)).Single());
         Assert.Equal(views.Append(legend.Name).OrderBy(x => x), b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(View)).Cast<View>().Where(v => !v.IsTemplate).Select(v => v.Name).OrderBy(x => x).ToList()));
         var notes = b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(TextNote)).Cast<TextNote>().Where(n => n.OwnerViewId == legend.Id).Select(n => n.Text).ToList());
-        Assert.Equal(new[] { $"{clave} (NDZ {ndz * 0.3048:+0.00;-0.00} m)" }, notes);
+        Assert.Equal(new[] { $"{clave} (NDZ {(ndz * 0.3048).ToString("+0.00;-0.00", System.Globalization.CultureInfo.InvariantCulture)} m)" }, notes);
         Assert.Equal(1, b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(FilledRegion)).Count(r => r.OwnerViewId == legend.Id)));
 
         var ids = Tpls();
