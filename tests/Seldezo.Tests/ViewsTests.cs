@@ -184,7 +184,7 @@ public class ViewsTests
     public void Deferred_runs_the_drawing_kinds_on_the_Revit_thread_and_writes_their_results()
     {
         var s = Armed();
-        var dir = Directory.CreateTempSubdirectory("diferido").FullName;
+        var dir = Directory.CreateDirectory(Path.Combine(Bridge.Home, "diferido")).FullName;
         var rq = Path.Combine(dir, "rq.json");
         File.WriteAllText(rq, Json.Write(Rq(s)));
         JsonElement Job(string kind, string inPath)
