@@ -46,7 +46,7 @@ public static class Model
         Fam("W Shapes", "OST_StructuralFraming", "Steel", "W10x54", Cm("d", 25.6) + "," + Cm("bf", 25.5) + "," + Cm("tf", 1.6) + "," + Cm("tw", 0.94));
         Fam("W Shapes-Column", "OST_StructuralColumns", "Steel", "W10x54", Cm("d", 25.6) + "," + Cm("bf", 25.5) + "," + Cm("tf", 1.6) + "," + Cm("tw", 0.94));
         var generic = Fam("Columna genérica", "OST_GenericModel", null, "30x30", Cm("Width", 30) + "," + Cm("Depth", 30) + "," + Cm("Height", 280));
-        Fam("Seldezo Cajetín", "OST_TitleBlocks", null, "Carta", Cm("Width", 90) + "," + Cm("Height", 60));
+        Fam("Seldezo Cajetín", "OST_TitleBlocks", null, "Carta", Cm("Sheet Width", 90) + "," + Cm("Sheet Height", 60));
         foreach (var (tag, cat) in new[] { ("Varilla", "OST_RebarTags"), ("Varilla Izq", "OST_RebarTags"), ("Columna", "OST_StructuralColumnTags"),
                      ("Trabe", "OST_StructuralFramingTags"), ("Losa", "OST_FloorTags"), ("Zapata", "OST_StructuralFoundationTags") })
             Fam("Seldezo Etiqueta " + tag, cat, null, "Estándar", "");

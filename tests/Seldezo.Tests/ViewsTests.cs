@@ -93,6 +93,13 @@ public class ViewsTests
             Assert.Single(b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
                 .Where(g => b.Doc.GetElement(g.OwnerViewId).Name == view).Select(g => b.Doc.GetElement(g.GetTaggedLocalElementIds().First())).OfType<Rebar>()
                 .Where(rb => rb.GetHostId() == b.Doc.GetElement(host).Id && Params.S(rb, Params.Rotulo) == rb.get_Parameter(Params.EtiquetaGuid).AsString()).ToList()));
+        // el corte de la columna corta su planta a media altura
+        Assert.Equal((c.Base[2] + c.L / 2) / 30.48, b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
+            .Where(v => v.Name == $"Seldezo {c.Mark} Corte").Select(v => v.GenLevel.Elevation + v.GetViewRange().GetOffset(PlanViewPlane.CutPlane)).Single()), 6);
+        // y de las barras sólo muestra las de su pieza (las ajenas, por el filtro de su partición)
+        foreach (var (view, host) in new[] { ($"Seldezo {c.Mark} Alzado", c.Uid), ($"Seldezo {t.Mark} Alzado", t.Uid) })
+            Assert.Equal(new[] { host }, b.On(() => new FilteredElementCollector(b.Doc, new FilteredElementCollector(b.Doc).OfClass(typeof(View)).First(v => v.Name == view).Id)
+                .OfClass(typeof(Rebar)).Cast<Rebar>().Select(rb => b.Doc.GetElement(rb.GetHostId()).UniqueId).Distinct().ToList()));
 
         var r2 = b.On(() => Views.Run(b.Ui, rq));
         Assert.True(r2.Ok, string.Join("; ", r2.Errors));

@@ -306,7 +306,7 @@ namespace NorviNix
                 .FirstOrDefault(x => x.Name == name);
             if (existing != null) return existing.Id;
             var rules = tags.Select(t => (ElementFilter)new ElementParameterFilter(
-                ParameterFilterRuleFactory.CreateNotEqualsRule(new ElementId(BuiltInParameter.REBAR_SHAPE_MARK), t))).ToList();
+                ParameterFilterRuleFactory.CreateNotEqualsRule(new ElementId(BuiltInParameter.NUMBER_PARTITION_PARAM), t))).ToList();
             ElementFilter f = rules.Count == 1 ? rules[0] : new LogicalAndFilter(rules);
             var cats = new List<ElementId> { new ElementId(BuiltInCategory.OST_Rebar) };
             return ParameterFilterElement.Create(doc, name, cats, f).Id;
@@ -321,8 +321,8 @@ namespace NorviNix
                 var lv = v.GenLevel; if (lv == null) return;
                 var rng = v.GetViewRange();
                 double c = cutAbs - lv.Elevation;
-                rng.SetOffset(PlanViewPlane.CutPlane, c + 0.3);
-                rng.SetOffset(PlanViewPlane.TopClipPlane, c);
+                rng.SetOffset(PlanViewPlane.CutPlane, c);
+                rng.SetOffset(PlanViewPlane.TopClipPlane, c + 0.3);
                 rng.SetOffset(PlanViewPlane.BottomClipPlane, c - below);
                 rng.SetOffset(PlanViewPlane.ViewDepthPlane, c - below);
                 v.SetViewRange(rng);
