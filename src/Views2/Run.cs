@@ -85,6 +85,7 @@ namespace NorviNix
         {
             Document doc = cx.Doc;
             doc.Regenerate();
+            ElementId noTitle = NoTitleViewport(doc);        // las ventanas van sin el título de Revit
             int n = 0;
             ViewSheet notesSheet = null;                     // the notes sheet carries the rebar schedule and the sheet index
             List<(string key, int k, ViewSheet s)> made = new List<(string key, int k, ViewSheet s)>();
@@ -179,6 +180,7 @@ namespace NorviNix
                         double w = box.Max.U - box.Min.U, h = box.Max.V - box.Min.V;
                         XYZ pos = new XYZ(origin.X + x + w / 2, origin.Y - y - h / 2, 0);
                         Viewport vp = Viewport.Create(doc, sheet.Id, v.Id, pos);
+                        if (noTitle != ElementId.InvalidElementId) vp.ChangeTypeId(noTitle);
                         if (vp.GetBoxOutline().Contains(pos, 0) == false) { doc.Delete(vp.Id); continue; }
                         x += w + gap; rowH = Math.Max(rowH, h);
                     }
@@ -219,6 +221,7 @@ namespace NorviNix
                     doc.Regenerate();
                     foreach (Viewport vp in vps)
                     {
+                        if (noTitle != ElementId.InvalidElementId) vp.ChangeTypeId(noTitle);
                         var b = vp.GetBoxOutline();
                         double vw = b.MaximumPoint.X - b.MinimumPoint.X;
                         vp.SetBoxCenter(new XYZ(origin.X + x + vw / 2, origin.Y - y - (b.MaximumPoint.Y - b.MinimumPoint.Y) / 2, 0));

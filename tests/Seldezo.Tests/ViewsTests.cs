@@ -72,6 +72,9 @@ public class ViewsTests
         var prefix = new SheetSet().Prefix;
         Assert.All(sheets, sh => Assert.Matches("^" + prefix + @"[0-9]\d\d$", sh.SheetNumber));
         Assert.Equal(r.Views.Where(v => !v.StartsWith("Seldezo ·")).OrderBy(x => x), sheets.SelectMany(Placed).OrderBy(x => x));
+        // en ventanas del tipo sin título
+        Assert.All(b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(Viewport)).Select(vp => b.Doc.GetElement(vp.GetTypeId())).ToList()),
+            t => Assert.Equal(0, t.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL).AsInteger()));
 
         // las cotas y rótulos contados son los que quedaron en el modelo
         Assert.Equal(Count(typeof(Dimension)), r.Dims);
