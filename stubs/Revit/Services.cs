@@ -10,18 +10,13 @@ namespace Autodesk.Revit.ApplicationServices
     public class ControlledApplication
     {
         public string VersionNumber => "2026";
-        public string VersionName => "Autodesk Revit 2026 (sustituto)";
-        public string VersionBuild => "26.0.0.0";
-        public string Language => "Spanish";
     }
 
     public class Application : ControlledApplication
     {
         public string SharedParametersFilename { get; set; } = "";
-        public string Username => Environment.UserName;
         /// <summary>El fabricante (VendorId del manifiesto) del complemento en curso: lo fija quien carga el complemento.</summary>
         public string ActiveAddInVendorId { get; set; } = "";
-        public Autodesk.Revit.Creation.Application Create { get; } = new();
 
         public DefinitionFile OpenSharedParameterFile() =>
             string.IsNullOrEmpty(SharedParametersFilename) || !File.Exists(SharedParametersFilename) ? null : new DefinitionFile(SharedParametersFilename);
@@ -40,17 +35,6 @@ namespace Autodesk.Revit.ApplicationServices
             d.Add(w, force: true); d.Add(f, force: true);
             return d;
         }
-    }
-}
-
-namespace Autodesk.Revit.Creation
-{
-    using Autodesk.Revit.DB;
-    public class Application
-    {
-        public CategorySet NewCategorySet() => new();
-        public InstanceBinding NewInstanceBinding(CategorySet c) => new(c);
-        public TypeBinding NewTypeBinding(CategorySet c) => new(c);
     }
 }
 
@@ -181,12 +165,6 @@ namespace Autodesk.Revit.Attributes
         public TransactionAttribute(Autodesk.Revit.DB.TransactionMode mode) { Mode = mode; }
         public Autodesk.Revit.DB.TransactionMode Mode { get; }
     }
-    [AttributeUsage(AttributeTargets.Class)]
-    public class RegenerationAttribute : Attribute
-    {
-        public RegenerationAttribute(RegenerationOption o) { }
-    }
-    public enum RegenerationOption { Manual }
 }
 
 // Espacios de nombres que el complemento importa sin usar ninguno de sus tipos.

@@ -41,7 +41,6 @@ namespace Autodesk.Revit.UI
         /// <summary>Gancho del sustituto: Revit arma estos datos al pulsar un botón.</summary>
         public ExternalCommandData(UIApplication app) { Application = app; }
         public UIApplication Application { get; }
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
         public View View => Application.ActiveUIDocument?.ActiveView;
     }
 
@@ -61,7 +60,7 @@ namespace Autodesk.Revit.UI
             return ActiveUIDocument;
         }
         internal void Selected(Document d, ICollection<ElementId> ids) => SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(d, ids));
-        internal void Activated(Document d, View prev, View cur) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(d, prev, cur));
+        internal void Activated(Document d, View cur) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(d, cur));
     }
 
     public class UIControlledApplication
@@ -101,15 +100,13 @@ namespace Autodesk.Revit.UI
             set
             {
                 if (value == null || value.Document != Document) throw new ArgumentException("La vista no es de este documento.");
-                var prev = Document.ActiveView;
                 Document.ActiveView = value;
-                Ui?.Activated(Document, prev, value);
+                Ui?.Activated(Document, value);
             }
         }
         internal ICollection<ElementId> Shown = new List<ElementId>();
         public void ShowElements(ICollection<ElementId> ids) { Shown = ids.ToList(); }
         public void ShowElements(ElementId id) => ShowElements(new List<ElementId> { id });
-        public void RefreshActiveView() { }
     }
 
     public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
@@ -122,7 +119,6 @@ namespace Autodesk.Revit.UI
         readonly IExternalEventHandler _h;
         ExternalEvent(IExternalEventHandler h) { _h = h; }
         public static ExternalEvent Create(IExternalEventHandler h) => new(h ?? throw new ArgumentNullException(nameof(h)));
-        public bool IsPending { get { lock (Queue) return Queue.Contains(this); } }
         public ExternalEventRequest Raise()
         {
             lock (Queue)
@@ -162,7 +158,6 @@ namespace Autodesk.Revit.UI
         public string MainContent { get; set; } = "";
         public string FooterText { get; set; } = "";
         public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.Close;
-        public TaskDialogResult DefaultButton { get; set; }
         public TaskDialogResult Show()
         {
             Console.WriteLine($"[TaskDialog] {Title}: {string.Join("\n", new[] { MainInstruction, MainContent, FooterText }.Where(s => !string.IsNullOrEmpty(s)))}");
@@ -186,7 +181,6 @@ namespace Autodesk.Revit.UI
         protected RibbonItemData(string name) { Name = name; }
         public string Name { get; }
         public string Text { get; set; } = "";
-        public string ToolTip { get; set; } = "";
     }
     public class PushButtonData : RibbonItemData
     {
@@ -197,11 +191,8 @@ namespace Autodesk.Revit.UI
     }
     public class RibbonItem
     {
-        internal RibbonItem(RibbonItemData d) { Name = d.Name; ItemText = d.Text; ToolTip = d.ToolTip; }
+        internal RibbonItem(RibbonItemData d) { Name = d.Name; }
         public string Name { get; }
-        public string ItemText { get; set; }
-        public string ToolTip { get; set; }
-        public bool Enabled { get; set; } = true;
     }
     public class PushButton : RibbonItem
     {
@@ -248,13 +239,11 @@ namespace Autodesk.Revit.UI.Events
         readonly Document _d; readonly ICollection<ElementId> _ids;
         internal SelectionChangedEventArgs(Document d, ICollection<ElementId> ids) { _d = d; _ids = ids; }
         public Document GetDocument() => _d;
-        public ISet<ElementId> GetSelectedElements() => _ids.ToHashSet();
     }
     public class ViewActivatedEventArgs : EventArgs
     {
-        internal ViewActivatedEventArgs(Document d, View prev, View cur) { Document = d; PreviousActiveView = prev; CurrentActiveView = cur; }
+        internal ViewActivatedEventArgs(Document d, View cur) { Document = d; CurrentActiveView = cur; }
         public Document Document { get; }
-        public View PreviousActiveView { get; }
         public View CurrentActiveView { get; }
     }
 }

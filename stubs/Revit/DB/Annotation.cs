@@ -58,7 +58,7 @@ namespace Autodesk.Revit.DB
             return doc.Add(p);
         }
         public bool SetElementFilter(ElementFilter f) { S("F", f); return true; }
-        internal bool Matches(Element e) => G("Cats", new List<ElementId>()).Any(c => c.Value == (long)e.Bic) && (G<ElementFilter>("F", null)?.PassesFilter(e) ?? true);
+        internal bool Matches(Element e) => G("Cats", new List<ElementId>()).Any(c => c.Value == (long)e.Bic) && (G<ElementFilter>("F", null)?.Passes(e) ?? true);
     }
 
     public class GraphicsStyle : Element

@@ -26,9 +26,6 @@ namespace Autodesk.Revit.DB
 
         public Application Application { get; }
         public string Title { get; internal set; }
-        public string PathName { get; internal set; } = "";
-        public bool IsFamilyDocument => false;
-        public bool IsModifiable => Open != null;
         public bool IsReadOnly => false;
         public Settings Settings { get; }
         public BindingMap ParameterBindings { get; }
@@ -105,8 +102,6 @@ namespace Autodesk.Revit.DB
         }
         public override string Name { get => get_Parameter(BuiltInParameter.PROJECT_NAME).AsString(); set => get_Parameter(BuiltInParameter.PROJECT_NAME).Set(value); }
         public string Number { get => get_Parameter(BuiltInParameter.PROJECT_NUMBER).AsString(); set => get_Parameter(BuiltInParameter.PROJECT_NUMBER).Set(value); }
-        public string Address { get => get_Parameter(BuiltInParameter.PROJECT_ADDRESS).AsString(); set => get_Parameter(BuiltInParameter.PROJECT_ADDRESS).Set(value); }
-        public string ClientName { get => get_Parameter(BuiltInParameter.CLIENT_NAME).AsString(); set => get_Parameter(BuiltInParameter.CLIENT_NAME).Set(value); }
     }
 
     // ── Parámetros compartidos ──
@@ -115,7 +110,6 @@ namespace Autodesk.Revit.DB
     {
         internal InternalDefinition Def;
         public Guid GuidValue => Def.Guid;
-        public InternalDefinition GetDefinition() => Def;
         public static SharedParameterElement Lookup(Document doc, Guid g) =>
             doc.Els.Values.OfType<SharedParameterElement>().FirstOrDefault(s => s.GuidValue == g);
     }
@@ -200,7 +194,6 @@ namespace Autodesk.Revit.DB
         int _i = -1;
         internal DefinitionBindingMapIterator(List<(InternalDefinition, ElementBinding)> l) { _l = l; }
         public bool MoveNext() => ++_i < _l.Count;
-        public void Reset() { _i = -1; }
         public Definition Key => _l[_i].def;
         public object Current => _l[_i].b;
     }
@@ -212,7 +205,6 @@ namespace Autodesk.Revit.DB
         internal ForgeTypeId Spec;
         public Guid GUID { get; set; } = Guid.Empty;
         public bool Visible { get; set; } = true;
-        public bool UserModifiable { get; set; } = true;
         public string Description { get; set; } = "";
     }
 

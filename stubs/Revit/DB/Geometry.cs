@@ -23,9 +23,7 @@ namespace Autodesk.Revit.DB
         public static XYZ operator *(double k, XYZ a) => a * k;
         public static XYZ operator /(XYZ a, double k) => new(a.X / k, a.Y / k, a.Z / k);
         public XYZ Add(XYZ o) => this + o;
-        public XYZ Subtract(XYZ o) => this - o;
         public XYZ Multiply(double k) => this * k;
-        public XYZ Divide(double k) => this / k;
         public XYZ Negate() => -this;
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : this / l; }
@@ -36,7 +34,6 @@ namespace Autodesk.Revit.DB
         public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(XYZ o, double tol) => DistanceTo(o) <= tol;
-        public double AngleTo(XYZ o) => Math.Acos(Math.Max(-1, Math.Min(1, Normalize().DotProduct(o.Normalize()))));
         public override string ToString() => $"({X:0.######}, {Y:0.######}, {Z:0.######})";
     }
 
@@ -62,7 +59,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; }
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY);
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
         public Transform Multiply(Transform r) => new(OfPoint(r.Origin), OfVector(r.BasisX), OfVector(r.BasisY), OfVector(r.BasisZ));
@@ -80,7 +76,6 @@ namespace Autodesk.Revit.DB
             }
         }
         public static Transform CreateTranslation(XYZ v) => new(v, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
-        public static Transform CreateRotation(XYZ axis, double a) => CreateRotationAtPoint(axis, a, XYZ.Zero);
         public static Transform CreateRotationAtPoint(XYZ axis, double a, XYZ p)
         {
             var k = axis.Normalize();
@@ -125,12 +120,10 @@ namespace Autodesk.Revit.DB
         internal Plane(XYZ n, XYZ o) { Normal = n.Normalize(); Origin = o; }
         public XYZ Normal { get; }
         public XYZ Origin { get; }
-        public static Plane CreateByNormalAndOrigin(XYZ n, XYZ o) => new(n, o);
     }
 
     public abstract class GeometryObject
     {
-        public ElementId GraphicsStyleId { get; internal set; } = ElementId.InvalidElementId;
         internal Element Owner;
     }
 
@@ -159,7 +152,6 @@ namespace Autodesk.Revit.DB
             if (a.DistanceTo(b) < 1e-6) throw new ArgumentException("Los puntos están demasiado cerca (curva demasiado corta).");
             return new Line(a, b, true);
         }
-        public static Line CreateUnbound(XYZ o, XYZ dir) => new(o, o + dir.Normalize(), false);
         public XYZ Origin => _a;
         public XYZ Direction => (_b - _a).Normalize();
         public override XYZ GetEndPoint(int i) => i == 0 ? _a : _b;
@@ -242,7 +234,6 @@ namespace Autodesk.Revit.DB
         public Reference(Element e) { ElementId = e.Id; Owner = e; }
         internal Reference(Element e, GeometryObject g) : this(e) { Geo = g; }
         public ElementId ElementId { get; }
-        public ElementId LinkedElementId => ElementId.InvalidElementId;
         internal readonly Element Owner;
         internal GeometryObject Geo;
         /// <summary>Un punto del plano o de la línea a que apunta (para acotar).</summary>
@@ -252,7 +243,6 @@ namespace Autodesk.Revit.DB
             Curve c => c.GetEndPoint(0),
             _ => Owner switch { Level l => new XYZ(0, 0, l.Elevation), Grid g => g.Curve.GetEndPoint(0), _ => Owner.get_BoundingBox(null) is { } b ? (b.Min + b.Max) / 2 : XYZ.Zero },
         };
-        public string ConvertToStableRepresentation(Document d) => UniqueIdOf() + ":" + (Geo?.GetHashCode() ?? 0);
         string UniqueIdOf() => Owner?.UniqueId ?? "";
     }
 
@@ -272,7 +262,6 @@ namespace Autodesk.Revit.DB
     {
         public bool ComputeReferences { get; set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public bool IncludeNonVisibleObjects { get; set; }
         public View View { get; set; }
     }
 
@@ -356,7 +345,6 @@ namespace Autodesk.Revit.DB
         public XYZ Origin { get; }
         public XYZ XVector { get; }
         public XYZ YVector { get; }
-        public XYZ ComputeNormal(UV p) => FaceNormal;
         /// <summary>La proyección del punto sobre la cara, o null si cae fuera de su contorno.</summary>
         public override IntersectionResult Project(XYZ p)
         {
@@ -418,7 +406,6 @@ namespace Autodesk.Revit.DB
         internal static double AreaOf(List<XYZ> p, XYZ n) => Math.Abs(Newell(p).DotProduct(n.Normalize())) / 2;
 
         public double Volume => Math.Abs((AreaOf(_outer, N) - _holes.Sum(h => AreaOf(h, N))) * _v.DotProduct(N.Normalize()));
-        public double SurfaceArea => Faces.Cast<Face>().Sum(f => f.Area);
 
         IEnumerable<List<XYZ>> Loops => new[] { _outer }.Concat(_holes);
         public EdgeArray Edges

@@ -9,8 +9,6 @@ namespace Autodesk.Revit.DB
     public abstract class Location
     {
         internal Element E;
-        public bool Move(XYZ v) { ElementTransformUtils.MoveElement(E.Document, E.Id, v); return true; }
-        public bool Rotate(Line axis, double a) { ElementTransformUtils.RotateElement(E.Document, E.Id, axis, a); return true; }
     }
     public class LocationPoint : Location
     {
@@ -30,7 +28,6 @@ namespace Autodesk.Revit.DB
             AddP(BuiltInParameter.LEVEL_ELEV, 0.0, key: "Elev");
         }
         public double Elevation { get => G("Elev", 0.0); set => S("Elev", value); }
-        public double ProjectElevation => Elevation;
         public static Level Create(Document doc, double elev)
         {
             var l = new Level();
@@ -84,7 +81,6 @@ namespace Autodesk.Revit.DB
 
     public class Family : Element
     {
-        public Category FamilyCategory => Document.Settings.Categories.Of(G("Cat", BuiltInCategory.INVALID));
         public Autodesk.Revit.DB.Structure.StructuralMaterialType StructuralMaterialType => G("Mat", Autodesk.Revit.DB.Structure.StructuralMaterialType.Undefined);
         public ISet<ElementId> GetFamilySymbolIds() => Document.Els.Values.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id).ToHashSet();
         public bool IsEditable => true;
@@ -113,8 +109,6 @@ namespace Autodesk.Revit.DB
                 .FirstOrDefault(p => p != null && p.HasValue)?.AsElementId() ?? ElementId.InvalidElementId;
         public override string Name { get => Symbol?.Name ?? ""; set => throw new InvalidOperationException("El nombre de un ejemplar es el de su tipo."); }
         public override Location Location => Bag.ContainsKey("Curve") ? new LocationCurve { E = this } : new LocationPoint { E = this };
-        public XYZ FacingOrientation => GetTransform().BasisY;
-        public XYZ HandOrientation => GetTransform().BasisX;
 
         double TypeDim(params string[] names)
         {
@@ -261,7 +255,6 @@ namespace Autodesk.Revit.DB
         internal Wall() { Bic = BuiltInCategory.OST_Walls; }
         public WallType WallType => Document.GetElement(GetTypeId()) as WallType;
         public double Width => WallType?.Width ?? 0;
-        public bool Flipped => G("Flip", false);
         public Autodesk.Revit.DB.Structure.StructuralWallUsage StructuralUsage
         {
             get => G("Usage", Autodesk.Revit.DB.Structure.StructuralWallUsage.NonBearing);
@@ -313,7 +306,6 @@ namespace Autodesk.Revit.DB
         CompoundStructure(List<CompoundStructureLayer> l) { _l = l; }
         public static CompoundStructure CreateSingleLayerCompoundStructure(MaterialFunctionAssignment f, double width, ElementId mat) =>
             new(new() { new CompoundStructureLayer(width, f, mat) });
-        public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> l) => new(l.ToList());
         public IList<CompoundStructureLayer> GetLayers() => _l.ToList();
         public int LayerCount => _l.Count;
         public int StructuralMaterialIndex => _l.FindIndex(l => l.Function == MaterialFunctionAssignment.Structure);
@@ -371,7 +363,6 @@ namespace Autodesk.Revit.DB
 
     public static class ElementTransformUtils
     {
-        public static void MoveElement(Document doc, ElementId id, XYZ v) => Apply(doc, id, Transform.CreateTranslation(v), 0);
         public static void RotateElement(Document doc, ElementId id, Line axis, double a) =>
             Apply(doc, id, Transform.CreateRotationAtPoint(axis.Direction, a, axis.Origin), a * Math.Sign(axis.Direction.Z));
         static void Apply(Document doc, ElementId id, Transform t, double dRot)
@@ -388,7 +379,6 @@ namespace Autodesk.Revit.DB
         static IList<Reference> Faces(HostObject h, Func<PlanarFace, bool> f) =>
             h.Geometry(null).OfType<Solid>().SelectMany(s => s.Faces.OfType<PlanarFace>()).Where(f).Select(x => new Reference(h, x)).ToList();
         public static IList<Reference> GetTopFaces(HostObject h) => Faces(h, f => f.FaceNormal.Z > 0.999);
-        public static IList<Reference> GetBottomFaces(HostObject h) => Faces(h, f => f.FaceNormal.Z < -0.999);
     }
 
     /// <summary>Uniones de geometría: pares (corta, cortado) guardados en el documento.</summary>
@@ -417,8 +407,6 @@ namespace Autodesk.Revit.DB
             if (i < 0) throw new ArgumentException("Los elementos no están unidos.");
             var l = Joins(d); var old = l[i]; l[i] = (old.b, old.a); d.Log(() => l[l.IndexOf((old.b, old.a))] = old);
         }
-        public static ICollection<ElementId> GetJoinedElements(Document d, Element a) =>
-            Joins(d).Where(p => p.a == a.Id.Value || p.b == a.Id.Value).Select(p => new ElementId(p.a == a.Id.Value ? p.b : p.a)).ToList();
     }
 }
 

@@ -152,7 +152,6 @@ namespace Autodesk.Revit.DB.Structure
             _r.S("N", n); _r.S("Sp", spacing);
             if (!barsOnNormalSide) _r.S("Normal", -_r.G("Normal", XYZ.BasisZ));
         }
-        public void SetLayoutAsSingle() { _r.S("N", 1); _r.S("Sp", 0.0); }
     }
 
     public class RebarInSystem : Element
