@@ -37,15 +37,7 @@ namespace Autodesk.Revit.DB
             l.Bag["Name"] = "Level " + n;
             return doc.Add(l);
         }
-        public override string Name
-        {
-            get => base.Name;
-            set
-            {
-                if (Document.Els.Values.OfType<Level>().Any(x => x != this && x.Name == value)) throw new ArgumentException("Ya hay un nivel con ese nombre.");
-                base.Name = value;
-            }
-        }
+        public override string Name { get => base.Name; set => base.Name = Unique<Level>(value, "Ya hay un nivel con ese nombre."); }
     }
 
     /// <summary>Un plano de referencia con trazo propio por vista (ejes).</summary>
@@ -67,15 +59,7 @@ namespace Autodesk.Revit.DB
             g.Bag["Name"] = n.ToString();
             return doc.Add(g);
         }
-        public override string Name
-        {
-            get => base.Name;
-            set
-            {
-                if (Document.Els.Values.OfType<Grid>().Any(x => x != this && x.Name == value)) throw new ArgumentException("Ya hay un eje con ese nombre.");
-                base.Name = value;
-            }
-        }
+        public override string Name { get => base.Name; set => base.Name = Unique<Grid>(value, "Ya hay un eje con ese nombre."); }
         internal override List<GeometryObject> Geometry(Options o) => new() { Curve };
     }
 
