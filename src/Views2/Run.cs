@@ -172,6 +172,11 @@ namespace NorviNix
 
                 bool PlaceBin(List<(View v, bool close)> bin)
                 {
+                    // el grupo va en una fila: si no cabe tras lo ya puesto baja a la siguiente; si tampoco cabe, no se pone
+                    List<BoundingBoxUV> boxes = bin.Where(q => Viewport.CanAddViewToSheet(doc, sheet.Id, q.v.Id)).Select(q => q.v.Outline).ToList();
+                    double bw = boxes.Sum(o => o.Max.U - o.Min.U + gap) - gap, bh = boxes.Select(o => o.Max.V - o.Min.V).DefaultIfEmpty(0).Max();
+                    if (x > 0 && x + bw > cx.SheetW) { x = 0; y += rowH + gap; rowH = 0; }
+                    if (x + bw > cx.SheetW || y + bh > cx.SheetH) return false;
                     foreach ((View v, bool close) in bin)
                     {
                         if (sheet == null) newSheet();
@@ -271,7 +276,7 @@ namespace NorviNix
             ScheduleField ttl = sh.Field(BuiltInParameter.SHEET_NAME, Rot == "aci" ? "TITLE" : "CONTENIDO");
             try { if (num != null) num.GridColumnWidth = 22.0 / 304.8; if (ttl != null) ttl.GridColumnWidth = 80.0 / 304.8; } catch { }
             SchedulableField spare = sh.fields.FirstOrDefault(q => q.ParameterId.Value == (long)BuiltInParameter.SHEET_NUMBER);
-            if (spare != null) { ScheduleField h = sh.def.AddField(spare); h.IsHidden = true; sh.def.AddFilter(new ScheduleFilter(h.FieldId, ScheduleFilterType.HasNoValue)); }
+            if (spare != null) { ScheduleField h = sh.def.AddField(spare); h.IsHidden = true; sh.def.AddFilter(new ScheduleFilter(h.FieldId, ScheduleFilterType.HasValue)); }
             if (num != null) sh.def.AddSortGroupField(new ScheduleSortGroupField(num.FieldId));
             try { sched.Definition.ShowTitle = true; } catch { }
             return sched;

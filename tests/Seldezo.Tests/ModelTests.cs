@@ -239,6 +239,12 @@ public class ModelTests
         var v3 = ViewNamed(d, "3D");
         var plan = PlanOf(d);
         Apply(plan);
+        // una losa arquitectónica sin armado: ni se cuenta ni se pinta
+        var l1 = (Floor)b.ByMark("L1");
+        var sq = new[] { new XYZ(0, 20, 0), new XYZ(5, 20, 0), new XYZ(5, 25, 0), new XYZ(0, 25, 0) };
+        var loop = new CurveLoop();
+        for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(sq[i], sq[(i + 1) % 4]));
+        var arq = Tx(d, () => Floor.Create(d, new List<CurveLoop> { loop }, l1.GetTypeId(), l1.LevelId, false, null, 0));
         // lo estructural del modelo inicial: lo que lleva marca, menos las columnas y zapatas que el plan armó con etiquetas
         var marked = new[] { "C1", "C2", "T1", "L1", "M1", "Z1" };
         var (res, text) = Run("UnarmedCommand", v3);
@@ -246,6 +252,10 @@ public class ModelTests
         Assert.Contains($"{marked.Length - plan.Columns.Count - plan.Foundations.Count} elementos sin armar", text);
         var f = new FilteredElementCollector(d).OfClass(typeof(ParameterFilterElement)).Single(x => x.Name == UnarmedCommand.FilterName).Id;
         Assert.Contains(f, v3.GetFilters());
+        Tx(d, () => { v3.SetFilterVisibility(f, false); return 0; });      // lo que el filtro marca deja de verse
+        var shown = b.On(() => new FilteredElementCollector(d, v3.Id).ToElementIds());
+        Assert.Contains(arq.Id, shown);
+        Assert.DoesNotContain(l1.Id, shown);
         Assert.Equal(Ok, Run("UnarmedCommand").Item1);
         Assert.DoesNotContain(f, v3.GetFilters());
 

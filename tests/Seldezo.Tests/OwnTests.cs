@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Net;
+using System.Net.Http;
 using System.Text.Json;
 using Autodesk.Revit.DB;
 using NorviNix;
@@ -12,6 +14,7 @@ public class OwnTests
     public OwnTests(Bridge b) { this.b = b; }
 
     static string Cfg => Path.Combine(Bridge.AppData, "config.json");
+    static readonly HttpClient Http = new();
 
     [Fact]
     public void Config_route_keeps_the_prefix_beside_the_other_settings_and_refuses_a_bad_one()
@@ -32,6 +35,18 @@ public class OwnTests
             Assert.False(bad.GetProperty("ok").GetBoolean());
             Assert.Equal(Assert.Throws<ArgumentException>(() => Brand.Set("a:b")).Message, bad.GetProperty("error").GetString());
             Assert.Equal("X", Bridge.Get("api/config").GetProperty("prefijo").GetString());
+
+            // otra web abierta en el navegador no cambia nada; el panel del puente sí, y lee la respuesta
+            HttpResponseMessage From(string origin, string prefijo)
+            {
+                var m = new HttpRequestMessage(HttpMethod.Post, BridgeServer.Url + "api/config") { Content = new StringContent("{\"prefijo\":\"" + prefijo + "\"}") };
+                m.Headers.Add("Origin", origin);
+                return Http.Send(m);
+            }
+            Assert.Equal(HttpStatusCode.Forbidden, From("https://pagina-ajena.example", "Y").StatusCode);
+            Assert.Equal("X", Bridge.Get("api/config").GetProperty("prefijo").GetString());
+            var panel = From("http://localhost:" + BridgeServer.Port, "Z");
+            Assert.Equal(("Z", "http://localhost:" + BridgeServer.Port), (Brand.P, panel.Headers.GetValues("Access-Control-Allow-Origin").Single()));
         }
         finally
         {

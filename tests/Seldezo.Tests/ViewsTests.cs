@@ -154,6 +154,28 @@ public class ViewsTests
     }
 
     [Fact]
+    public void Sheets_start_a_new_row_when_a_group_does_not_fit_and_warn_when_it_is_wider_than_a_sheet()
+    {
+        var s = Armed();
+        var c = s.Columns.First(x => x.Mark == "C1");
+        ViewRequest Cols(int n) => new() { Items = Enumerable.Range(1, n).Select(i => { var it = Col(c); it.Tag = "C" + i; return it; }).ToList() };
+        List<(string name, Outline box, BoundingBoxUV paper)> Laid() => b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(Viewport)).Cast<Viewport>()
+            .Select(vp => (b.Doc.GetElement(vp.ViewId).Name, vp.GetBoxOutline(), ((ViewSheet)b.Doc.GetElement(vp.SheetId)).Outline)).ToList());
+
+        // ocho cortes caben en una fila; sus alzados, no tras ellos: bajan a la fila siguiente de la misma hoja
+        var r = b.On(() => Views.Run(b.Ui, Cols(8)));
+        Assert.Empty(r.Warnings.Where(w => w.Contains("no cabe")));
+        Assert.Single(Sheets().Where(sh => b.On(() => Params.S(sh, Params.Hoja)) == "col"));
+        Assert.All(Laid(), q => Assert.True(q.box.MaximumPoint.X <= q.paper.Max.U && q.box.MinimumPoint.Y >= q.paper.Min.V, q.name + " se sale de la hoja"));
+        Assert.Equal(2, Laid().Select(q => Math.Round(q.box.MaximumPoint.Y, 6)).Distinct().Count());
+
+        // doce cortes no caben en ninguna hoja: se avisa, y los alzados van a otra
+        r = b.On(() => Views.Run(b.Ui, Cols(12)));
+        Assert.Contains(r.Warnings, w => w.Contains("no cabe en una hoja"));
+        Assert.Equal(2, Sheets().Count(sh => b.On(() => Params.S(sh, Params.Hoja)) == "col"));
+    }
+
+    [Fact]
     public void Preview_writes_one_png_per_sheet_served_under_prev_and_leaves_the_model_as_it_was()
     {
         var s = Armed();

@@ -128,13 +128,17 @@ public class BridgeServer
     private async Task Handle(HttpListenerContext ctx)
     {
         var req = ctx.Request; var res = ctx.Response;
-        res.Headers["Access-Control-Allow-Origin"] = "*";
+        // Sólo las páginas de esta máquina (el panel que sirve el puente) leen y dan órdenes; otra web abierta en el navegador no.
+        var origin = req.Headers["Origin"];
+        bool local = origin == null || Uri.TryCreate(origin, UriKind.Absolute, out var from) && from.IsLoopback;
+        if (origin != null && local) { res.Headers["Access-Control-Allow-Origin"] = origin; res.Headers["Vary"] = "Origin"; }
         res.Headers["Access-Control-Allow-Headers"] = "Content-Type";
         res.Headers["Access-Control-Allow-Methods"] = "GET, POST, OPTIONS";
         // Permiso de Private Network Access para las páginas que llaman al servidor local.
-        res.Headers["Access-Control-Allow-Private-Network"] = "true";
+        if (local) res.Headers["Access-Control-Allow-Private-Network"] = "true";
         try
         {
+            if (!local) { res.StatusCode = 403; res.Close(); return; }
             if (req.HttpMethod == "OPTIONS") { res.StatusCode = 204; res.Close(); return; }
 
             var path = req.Url!.AbsolutePath;

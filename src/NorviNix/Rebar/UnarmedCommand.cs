@@ -94,15 +94,18 @@ public class UnarmedCommand : IExternalCommand
 
     /// <summary>El filtro de vista Seldezo: las categorías estructurales con el parámetro
     /// <c>Seldezo Armado</c> <i>sin valor o vacío</i> (<c>HasNoValueParameterRule</c> cubre
-    /// «sin valor», <c>EqualsRule</c> con cadena vacía cubre el texto en blanco). Se
+    /// «sin valor», <c>EqualsRule</c> con cadena vacía cubre el texto en blanco); las losas no
+    /// estructurales quedan fuera. Se
     /// actualiza si ya existe, para poder refinar la regla sin borrar el filtro a mano.</summary>
     private static ElementId Filter(Document doc)
     {
         var armado = ParamId(doc, Params.Armado);
         if (armado == ElementId.InvalidElementId) return armado;
-        var rule = new LogicalOrFilter(
+        var rule = new LogicalAndFilter(new LogicalOrFilter(
             new ElementParameterFilter(ParameterFilterRuleFactory.CreateHasNoValueParameterRule(armado)),
-            new ElementParameterFilter(ParameterFilterRuleFactory.CreateEqualsRule(armado, "")));
+            new ElementParameterFilter(ParameterFilterRuleFactory.CreateEqualsRule(armado, ""))),
+            // como en Count: de las losas sólo las estructurales (lo que no tiene el parámetro pasa)
+            new ElementParameterFilter(ParameterFilterRuleFactory.CreateEqualsRule(new ElementId(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL), 0), true));
         var cats = Cats.Select(c => new ElementId(c)).ToList();
 
         var pfe = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement))
