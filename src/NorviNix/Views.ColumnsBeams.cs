@@ -67,7 +67,7 @@ public static partial class Views
                 }
         }
         var opt = new Options { ComputeReferences = true, DetailLevel = ViewDetailLevel.Fine };
-        PlanarFace lo2 = null, hi2 = null;
+        PlanarFace loFace = null, hiFace = null;
         double dlo = double.MaxValue, dhi = double.MinValue;
         void Scan(GeometryElement ge, Transform tr)
         {
@@ -79,15 +79,15 @@ public static partial class Views
                         if (o is not PlanarFace pf || pf.Reference == null) continue;
                         if (Math.Abs(tr.OfVector(pf.FaceNormal).DotProduct(axis)) <= 0.999) continue;
                         double k = tr.OfPoint(pf.Origin).DotProduct(axis);
-                        if (k < dlo) { dlo = k; lo2 = pf; }
-                        if (k > dhi) { dhi = k; hi2 = pf; }
+                        if (k < dlo) { dlo = k; loFace = pf; }
+                        if (k > dhi) { dhi = k; hiFace = pf; }
                     }
                 if (g is GeometryInstance gi) Scan(gi.GetSymbolGeometry(), tr.Multiply(gi.Transform));
             }
         }
         try { Scan(e.get_Geometry(opt), Transform.Identity); } catch { }
-        return (lo2 != null && hi2 != null && dhi - dlo > 0.01)
-            ? (lo2.Reference, hi2.Reference) : null;
+        return (loFace != null && hiFace != null && dhi - dlo > 0.01)
+            ? (loFace.Reference, hiFace.Reference) : null;
     }
 
     // ---- vistas del manifiesto ----
@@ -101,7 +101,7 @@ public static partial class Views
         XYZ ax = new XYZ(it.Ax[0], it.Ax[1], 0).Normalize();
         double w = it.B / FT, h = it.H / FT, L = it.L / FT;
         double hz = 1.2; // cara frontal respecto al eje del pilar
-        var any = doc.GetElement(it.Uids.First());
+        var host = doc.GetElement(it.Uids.First());
         // armaduras del pilar
         var rbs = RebarsOf(doc, it.Uids.Take(1));
         double back = w / 2 + hz, lo = -1.2, hi = L + 2.2;
@@ -110,7 +110,7 @@ public static partial class Views
                           back, lo, hi, h / 2 + 0.3, s);
         Title(vcol, T("col") + " " + it.Tag + " · " + T("elev"));
         Style(doc, vcol, it.Tag, Look.Elev, false, null);
-        ColumnElevation(cx, vcol, any, rbs);
+        ColumnElevation(cx, vcol, host, rbs);
         GridsUp(cx, vcol, c.Z + lo, c.Z + hi - 0.9);
         vs.Add(vcol);
         // planta de corte
@@ -126,7 +126,7 @@ public static partial class Views
             Title(vcut, T("col") + " (" + it.Tag + ")");
             Style(doc, vcut, it.Tag, Look.Cut, false, null);
             ThinRange(vcut, c.Z + L / 2, 0.35);
-            SectionStyle(cx, vcut, any, it.Tag, it.Cover, false);
+            SectionStyle(cx, vcut, host, it.Tag, it.Cover, false);
             vs.Add(vcut);
         }
         else cx.Res.Warnings.Add(it.Tag + ": no hay vista de planta del nivel para la sección.");
@@ -203,19 +203,19 @@ public static partial class Views
         XYZ a = Pt(it.A), b = Pt(it.E);
         // Eje horizontal de la viga
         XYZ d = new XYZ(b.X - a.X, b.Y - a.Y, 0);
-        double bw = d.GetLength(); d = d.Normalize();
+        double span = d.GetLength(); d = d.Normalize();
         double w = it.W / FT, dp = it.D / FT, hz = 1.0;
-        var ids = it.Uids.Select(u => doc.GetElement(u)).Where(x => x != null).ToList();
-        var any = ids.First();
+        var els = it.Uids.Select(u => doc.GetElement(u)).Where(x => x != null).ToList();
+        var any = els.First();
         // armaduras del tramo
         var rbs = RebarsOf(doc, it.Uids);
         XYZ o = new XYZ((a.X + b.X) / 2, (a.Y + b.Y) / 2, Math.Max(a.Z, b.Z));
         double up = Math.Abs(a.Z - b.Z);
-        double back = bw / 2 + hz, hi = 0.6, lo = -dp - up - 0.6;
+        double back = span / 2 + hz, hi = 0.6, lo = -dp - up - 0.6;
         int s = FitScale(50, 2 * back + 1, hi - lo + 3.5,
                          cx.SheetW * .95, cx.SheetH * .45);
-        double u3 = s * MM;
-        hi = 31 * u3; lo = -dp - up - 30 * u3; back = bw / 2 + 0.9 + 0.2 * 40 * u3;
+        double mm = s * MM;
+        hi = 31 * mm; lo = -dp - up - 30 * mm; back = span / 2 + 0.9 + 0.2 * 40 * mm;
         var vel = Section(cx, "Seldezo " + it.Tag + " Alzado", o, d, XYZ.BasisZ,
                           back, lo, hi, w / 2 + 0.1, s);
         var webs = new List<string>(); if (it.Tags == null || it.Tags.Count <= 0) webs = new List<string> { it.Tag }; else webs = it.Tags;
@@ -234,11 +234,11 @@ public static partial class Views
             string L = Letter(it, i);
             // ventana de corte: algo sobre la cara superior y bajo la inferior de la viga,
             // con margen a los lados.
-            double near = w / 2 + 0.45, wd = -dp - 0.30, hgh = 0.35, far = 0.04;
+            double halfW = w / 2 + 0.45, y0 = -dp - 0.30, y1 = 0.35, depth = 0.04;
             int cs = FitScale(10, w + 1.6 + 0.6, dp + 1.6, cx.SheetW * 0.22, cx.SheetH * 0.45);
             var sc = Section(cx, segs[i], p, nrm, XYZ.BasisZ,
-                             near, wd, hgh, far, cs);
-            Element mark = ids.OrderBy(x => Dist(p, Pt(Center(x)))).First();
+                             halfW, y0, y1, depth, cs);
+            Element mark = els.OrderBy(x => Dist(p, Pt(Center(x)))).First();
             string tag = it.CutTags != null && i < it.CutTags.Count && !string.IsNullOrEmpty(it.CutTags[i]) ? it.CutTags[i] : Params.Get(mark, Params.Marca)?.AsString() ?? it.Tag;
             Title(sc, tag + " · " + T("cut") + " " + L + "-" + L + "'");
             Style(doc, sc, it.Tag, Look.Cut, false, webs);
@@ -246,7 +246,7 @@ public static partial class Views
             cuts.Add(sc);
         }
         // alzado completo de la viga
-        BeamElevation(cx, vel, it, ids, rbs, segs);
+        BeamElevation(cx, vel, it, els, rbs, segs);
         vs.AddRange(cuts);
         return vs;
     }

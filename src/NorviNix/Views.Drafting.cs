@@ -220,17 +220,17 @@ namespace NorviNix
 
             var fr = new Frame(plan);
             // rangos del cuerpo de la cimentación en el marco de la vista
-            double vxx0 = double.MaxValue, vxx1 = double.MinValue, yp0 = double.MaxValue, yp1 = double.MinValue;
+            double x0 = double.MaxValue, x1 = double.MinValue, y0 = double.MaxValue, y1 = double.MinValue;
             foreach (var e in els)
             {
                 var (u0, u1, v0, v1) = Box(fr, e);
-                vxx0 = Math.Min(vxx0, u0); vxx1 = Math.Max(vxx1, u1);
-                yp0 = Math.Min(yp0, v0); yp1 = Math.Max(yp1, v1);
+                x0 = Math.Min(x0, u0); x1 = Math.Max(x1, u1);
+                y0 = Math.Min(y0, v0); y1 = Math.Max(y1, v1);
             }
             // los grids se extienden para cruzar toda la planta de cimentación
             ExtendGrids(cx, plan, minX, minY, maxX, maxY, gridPad);
-            GridDims(cx, plan, fr, (vxx0, vxx1, yp0, yp1));
-            OverallGridDims(cx, plan, fr, (vxx0, vxx1, yp0, yp1));
+            GridDims(cx, plan, fr, (x0, x1, y0, y1));
+            OverallGridDims(cx, plan, fr, (x0, x1, y0, y1));
             double s = fr.K;
             // acotado del contrapunteo
             ContraWidths(cx, plan, topZ, minX, minY, maxX, maxY);

@@ -110,14 +110,14 @@ public static partial class Views
     }
 
     // Alzado de trabe: marcas de corte dibujadas en cada estación (las de Revit se ocultan), cotas y rótulos.
-    private static void BeamElevation(Ctx cx, View v, ViewItem it, List<Element> ids, List<Rebar> rbs, List<string> segs)
+    private static void BeamElevation(Ctx cx, View v, ViewItem it, List<Element> els, List<Rebar> rbs, List<string> segs)
     {
         var f = new Frame(v);
         double k = f.K;
         var marks = new FilteredElementCollector(cx.Doc, v.Id).OfCategory(BuiltInCategory.OST_Viewers)
             .Where(x => segs.Contains(x.Name)).Select(x => x.Id).ToList();
         if (marks.Count > 0) try { v.HideElements(marks); } catch { }
-        var bs = ids.Select(e => Box(f, e)).ToList();
+        var bs = els.Select(e => Box(f, e)).ToList();
         var hb = (X0: bs.Min(b => b.X0), X1: bs.Max(b => b.X1), Y0: bs.Min(b => b.Y0), Y1: bs.Max(b => b.Y1));
         for (int i = 0; i < it.Stations.Count; i++)
         {
@@ -125,8 +125,8 @@ public static partial class Views
             CutMark(cx, v, f, x, hb.Y1 + k, hb.Y1 + 6 * k, Letter(it, i));
             CutMark(cx, v, f, x, hb.Y0 - k, hb.Y0 - 6 * k, Letter(it, i));
         }
-        foreach (var e in ids) DimSize(cx, v, e, horizontal: true, off: 12);
-        DimSize(cx, v, ids[0], horizontal: false, off: 8);
+        foreach (var e in els) DimSize(cx, v, e, horizontal: true, off: 12);
+        DimSize(cx, v, els[0], horizontal: false, off: 8);
         Annotate(cx, v, rbs, hb);
     }
 

@@ -68,8 +68,8 @@ public static partial class Views
         var v = ViewDrafting.Create(doc, vft.Id);
         try { v.Name = LegendFound; } catch { }
         v.Scale = 50;
-        var solid = new FilteredElementCollector(doc).OfClass(typeof(FilledRegionType)).Cast<FilledRegionType>().ToList();
-        var baseR = solid.FirstOrDefault();
+        var types = new FilteredElementCollector(doc).OfClass(typeof(FilledRegionType)).Cast<FilledRegionType>().ToList();
+        var baseR = types.FirstOrDefault();
         if (baseR == null) return v;
         double s = v.Scale * MM;            // mm de papel -> pies de modelo
         Autodesk.Revit.DB.XYZ P(double x, double y) => new Autodesk.Revit.DB.XYZ(x * s, y * s, 0);
@@ -80,7 +80,7 @@ public static partial class Views
             // color por entrada, cíclico sobre la paleta
             var c = Views.FoundPalette[i++ % Views.FoundPalette.Length];
             var rname = "Seldezo · Zapata " + n;
-            var reg = solid.FirstOrDefault(r => r.Name == rname)
+            var reg = types.FirstOrDefault(r => r.Name == rname)
                       ?? baseR.Duplicate(rname) as FilledRegionType;
             try { reg.ForegroundPatternId = Solid(doc); reg.ForegroundPatternColor = c; reg.BackgroundPatternId = ElementId.InvalidElementId; } catch { }
             var loop = new CurveLoop();
