@@ -138,7 +138,7 @@ public static partial class Views
     {
         var clean = refs.Where(r => r.e != null).OrderBy(r => r.p).ToList();
         var uniq = new List<(double p, DetailCurve e)>();
-        foreach (var r in clean) if (uniq.Count == 0 || r.p - uniq[uniq.Count - 1].p > 0.016404199475065617) uniq.Add(r);
+        foreach (var r in clean) if (uniq.Count == 0 || r.p - uniq[uniq.Count - 1].p > 5 * MM) uniq.Add(r);
         if (uniq.Count < 2) return null;
         var ra = new ReferenceArray();
         foreach (var r in uniq) ra.Append(r.e.GeometryCurve.Reference);

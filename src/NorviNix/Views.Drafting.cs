@@ -131,7 +131,7 @@ namespace NorviNix
             int num = 1;
             foreach (var s in rq.Notes ?? new List<string>())
             {
-                var tn = TextNote.Create(doc, v.Id, P(x0, y0), 0.7874015748031495, $"{num++}.  {s}",
+                var tn = TextNote.Create(doc, v.Id, P(x0, y0), 240 * MM, $"{num++}.  {s}",
                          new TextNoteOptions(cx.Mark) { HorizontalAlignment = HorizontalTextAlignment.Left, VerticalAlignment = VerticalTextAlignment.Top });
                 doc.Regenerate();
                 var box = tn.get_BoundingBox(v);

@@ -101,7 +101,7 @@ public static partial class Views
             var type = PlantillaType(doc);
             if (type != ElementId.InvalidElementId)
             {
-                var pad = 0.16404199475065617; // 5 cm
+                var pad = 5 / FT; // 5 cm
                 var loop = new CurveLoop();
                 var c = new[] {
                     f.W(b.X0 - pad, b.Y0), f.W(b.X1 + pad, b.Y0),
