@@ -302,8 +302,7 @@ public static partial class Views
             catch (Exception ex) { res.Warnings.Add("Ajustes a mano: " + ex.Message); }
 
             Prog.Step("commit");
-            var tst = t.Commit();
-            if (tst != TransactionStatus.Committed) res.Errors.Add("Revit deshizo la operación.");
+            if (t.Commit() != TransactionStatus.Committed) res.Errors.Add("Revit deshizo la operación.");
             // Cotas quitadas por Revit: se descuentan del total y se avisa
             // cuáles.
             if (DropBadDims.Dropped > 0)
