@@ -17,7 +17,7 @@ public static class Extract
     private static readonly System.Text.RegularExpressions.Regex SteelRx = new System.Text.RegularExpressions.Regex("^\\s*(W|HP|S|M|C|MC|L|WT|MT|ST|HSS|PIPE|TS|IPR|IPS|IR|IE|IS|PTR|OR|OC|CE|CPS|LI|LD|TR|UPN|IPE|HEA|HEB|HEM)\\s*[-]?\\s*\\d", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
     public const double FT = 30.48; // pies → cm
 
-    [ThreadStatic] private static Dictionary<long, SteelDto>? _sc;
+    [ThreadStatic] private static Dictionary<long, SteelDto>? _steelCache;
 
     public static Snapshot FromSelection(UIApplication app)
     {
@@ -34,7 +34,7 @@ public static class Extract
         var snap = new Snapshot { Document = doc.Title, Revit = revitVersion, SentAt = DateTime.UtcNow.ToString("o") };
         // Clasificar por categoría.
         var cols = new List<FamilyInstance>();
-        var colIds = new HashSet<long>();                // trabes ya incluidas
+        var beamIds = new HashSet<long>();               // trabes ya incluidas
         var beams = new List<Element>();
         var slabs = new List<Floor>();
         var found = new List<Element>();
@@ -49,7 +49,7 @@ public static class Extract
             if (cat == BuiltInCategory.OST_StructuralColumns && el is FamilyInstance fi) cols.Add(fi);
             else if (cat == BuiltInCategory.OST_StructuralFraming)
             {
-                if (colIds.Add(el!.Id.Value)) beams.Add(el);   // viga o perfil de acero/genérico
+                if (beamIds.Add(el!.Id.Value)) beams.Add(el);   // viga o perfil de acero/genérico
             }
             else if (cat == BuiltInCategory.OST_Floors && el is Floor fl) slabs.Add(fl);
             else if (cat == BuiltInCategory.OST_StructuralFoundation)
@@ -85,13 +85,13 @@ public static class Extract
         {
             var bb = fl.get_BoundingBox(null);
             if (bb == null) continue;
-            var big = bb.Min - new XYZ(1, 1, 3);    // 1 ft en planta, 3 ft abajo y 0.5 ft arriba
+            var bigMin = bb.Min - new XYZ(1, 1, 3); // 1 ft en planta, 3 ft abajo y 0.5 ft arriba
             var bigMax = bb.Max + new XYZ(1, 1, 0.5);
             foreach (var (el, cmn, cmx) in AllFraming())
             {
                 bool Hit(XYZ amn, XYZ amx, XYZ bmn, XYZ bmx) => amn.X <= bmx.X && amx.X >= bmn.X
                     && amn.Y <= bmx.Y && amx.Y >= bmn.Y && amn.Z <= bmx.Z && amx.Z >= bmn.Z;
-                if (Hit(big, bigMax, cmn, cmx) && colIds.Add(el.Id.Value)) beams.Add(el);
+                if (Hit(bigMin, bigMax, cmn, cmx) && beamIds.Add(el.Id.Value)) beams.Add(el);
             }
         }
         // Cimentaciones desplantadas: columnas que terminan/arrancan en una zapata seleccionada.
@@ -104,13 +104,13 @@ public static class Extract
             var bb = fi.get_BoundingBox(null);
             if (bb == null) continue;
             var pad = new XYZ(1, 1, 1);   // 1 ft alrededor
-            var big = bb.Min - pad;
+            var bigMin = bb.Min - pad;
             var bigMax = bb.Max + pad;
             bool Hit(XYZ amn, XYZ amx, XYZ bmn, XYZ bmx) =>
                 amn.X <= bmx.X && amx.X >= bmn.X && amn.Y <= bmx.Y && amx.Y >= bmn.Y
                 && amn.Z <= bmx.Z && amx.Z >= bmn.Z;
             foreach (var (el, cmn, cmx) in AllFraming())
-                if (Hit(big, bigMax, cmn, cmx) && colIds.Add(el.Id.Value)) beams.Add(el);
+                if (Hit(bigMin, bigMax, cmn, cmx) && beamIds.Add(el.Id.Value)) beams.Add(el);
         }
         // Cada elemento se lee por separado; si falla, queda un aviso con su id.
         foreach (var c in cols)
@@ -178,12 +178,12 @@ public static class Extract
             && bic != BuiltInCategory.OST_Walls) return null;
         var fam = (e as FamilyInstance)?.Symbol?.FamilyName ?? "";
         var nm = (fam + " " + (e.Name ?? "")).ToLowerInvariant();
-        bool yg(params string[] w) => w.Any(x => System.Text.RegularExpressions.Regex.IsMatch(nm, "(^|[^a-z])" + x));
+        bool Has(params string[] w) => w.Any(x => System.Text.RegularExpressions.Regex.IsMatch(nm, "(^|[^a-z])" + x));
         string? k = null;
-        if (yg("col", "pilar", "castillo", "column")) k = "columna";
-        else if (yg("trabe", "viga", "beam", "dala", "cadena", "contratrabe", "vigueta")) k = "trabe";
-        else if (yg("zapata", "footing", "dado", "pedestal", "cimient", "sapata", "plinto")) k = "zapata";
-        else if (bic != BuiltInCategory.OST_Floors && yg("losa", "slab", "laje")) k = "losa";
+        if (Has("col", "pilar", "castillo", "column")) k = "columna";
+        else if (Has("trabe", "viga", "beam", "dala", "cadena", "contratrabe", "vigueta")) k = "trabe";
+        else if (Has("zapata", "footing", "dado", "pedestal", "cimient", "sapata", "plinto")) k = "zapata";
+        else if (bic != BuiltInCategory.OST_Floors && Has("losa", "slab", "laje")) k = "losa";
         if (k == null && bic != BuiltInCategory.OST_Floors && bic != BuiltInCategory.OST_Walls)
         {
             // por dimensiones: alto y esbelto = columna, largo y bajo = trabe (en ft internos)
@@ -308,7 +308,7 @@ public static class Extract
                 }
         }
         if (vol <= 0) { throw new InvalidOperationException("sin geometría sólida"); }
-        double b6 = xmax - xmin, h6 = ymax - ymin, l6 = zmax - zmin;
+        double b = xmax - xmin, h = ymax - ymin, l = zmax - zmin;
         var ctr = o + fx * ((xmin + xmax) / 2) + fy * ((ymin + ymax) / 2) + fz * zmin;
         dto.Base = P(ctr);
         // Eje de la planta: la dirección en planta del eje local x (lo que Revit entiende por «B»).
@@ -316,8 +316,8 @@ public static class Extract
         if (axx.GetLength() < 1e-6) axx = XYZ.BasisX;
         axx = axx.Normalize();
         dto.Ax = new[] { axx.X, axx.Y };
-        dto.B = b6 * FT; dto.H = h6 * FT; dto.L = l6 * FT;
-        double fill = vol / (b6 * h6 * l6);
+        dto.B = b * FT; dto.H = h * FT; dto.L = l * FT;
+        double fill = vol / (b * h * l);
         if (fill < 0.85 && dto.Shape == "rect") { dto.Shape = "other"; dto.Warnings.Add("La sección no es rectangular (o está muy recortada): solo se muestra."); }
         else if (fill < 0.98) dto.Warnings.Add($"La geometría está recortada ({(1 - fill) * 100:0}% menos que el prisma): se arma como rectangular.");
 
@@ -431,12 +431,12 @@ public static class Extract
                 var cv = ed.AsCurve();
                 if (cv is Line)
                 {
-                    XY(cv.GetEndPoint(0)); XY(cv.GetEndPoint(1));
+                    AddPoint(cv.GetEndPoint(0)); AddPoint(cv.GetEndPoint(1));
                 }
                 else
-                    foreach (var p in ed.Tessellate()) XY(p); // arista curva (trabe arqueada)
+                    foreach (var p in ed.Tessellate()) AddPoint(p); // arista curva (trabe arqueada)
             }
-        void XY(XYZ p)
+        void AddPoint(XYZ p)
         {
             var q = p - p0;
             pts.Add((q.DotProduct(t), q.DotProduct(horiz), q.DotProduct(norm)));
@@ -455,8 +455,8 @@ public static class Extract
         var B = p0 + t * u1 + horiz * midH + norm * zTop;
         var prof = pts;
         double top = zTop;
-        bool structFam = e is FamilyInstance sf && sf.StructuralMaterialType == StructuralMaterialType.Steel;
-        if (e is FamilyInstance gf && !structFam)
+        bool steelFam = e is FamilyInstance sf && sf.StructuralMaterialType == StructuralMaterialType.Steel;
+        if (e is FamilyInstance gf && !steelFam)
             try
             {
                 // Vigas no metálicas: la geometría original de la familia, si coincide en ancho
@@ -607,14 +607,14 @@ public static class Extract
         // Un solo cálculo por tipo de perfil.
         long ti = fi?.Symbol?.Id?.Value ?? -1;
         if (ti >= 0 && SteelCache.TryGetValue(ti, out var cachedSteel)) return cachedSteel;
-        var r = Steel0(fi);
+        var r = ReadSteel(fi);
         if (ti >= 0) SteelCache[ti] = r;
         return r;
     }
 
-    private static Dictionary<long, SteelDto> SteelCache => _sc ??= new Dictionary<long, SteelDto>();
+    private static Dictionary<long, SteelDto> SteelCache => _steelCache ??= new Dictionary<long, SteelDto>();
 
-    private static SteelDto? Steel0(FamilyInstance? fi)
+    private static SteelDto? ReadSteel(FamilyInstance? fi)
     {
         // Forma de la sección por el prefijo del nombre.
         static string Shape(string n)
@@ -666,8 +666,8 @@ public static class Extract
             {
                 if (fi!.Symbol!.get_BoundingBox(null) == null) _ = fi.get_BoundingBox(null);
                 double dd = fi.Symbol.LookupParameter("d")?.AsDouble() ?? fi.Symbol.LookupParameter("Height")?.AsDouble() ?? 0;
-                double bb = fi.Symbol.LookupParameter("bf")?.AsDouble() ?? fi.Symbol.LookupParameter("Width")?.AsDouble() ?? 0;
-                if (dd > 0) dto.D = dd * FT; if (bb > 0) dto.Bf = bb * FT;
+                double bf = fi.Symbol.LookupParameter("bf")?.AsDouble() ?? fi.Symbol.LookupParameter("Width")?.AsDouble() ?? 0;
+                if (dd > 0) dto.D = dd * FT; if (bf > 0) dto.Bf = bf * FT;
                 double tf0 = fi.Symbol.LookupParameter("tf")?.AsDouble() ?? 0, tw0 = fi.Symbol.LookupParameter("tw")?.AsDouble() ?? 0;
                 if (tf0 > 0) dto.Tf = tf0 * FT; if (tw0 > 0) dto.Tw = tw0 * FT;
                 if (dd > 0) dto.Source = "parámetros del tipo";
