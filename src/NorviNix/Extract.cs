@@ -45,7 +45,7 @@ public static class Extract
         foreach (var id in ids)
         {
             var el = doc.GetElement(id);
-            var cat = (BuiltInCategory?)el?.Category?.BuiltInCategory ?? BuiltInCategory.INVALID;
+            var cat = el?.Category?.BuiltInCategory ?? BuiltInCategory.INVALID;
             if (cat == BuiltInCategory.OST_StructuralColumns && el is FamilyInstance fi) cols.Add(fi);
             else if (cat == BuiltInCategory.OST_StructuralFraming)
             {
