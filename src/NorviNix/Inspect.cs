@@ -173,7 +173,7 @@ namespace NorviNix
         }
 
         private static double[] P(XYZ p) =>
-            new[] { Math.Round(p.X * 30.48, 2), Math.Round(p.Y * 30.48, 2), Math.Round(p.Z * 30.48, 2) };
+            new[] { Math.Round(p.X * FT, 2), Math.Round(p.Y * FT, 2), Math.Round(p.Z * FT, 2) };
 
         public static List<HostInfo> Rebars(UIApplication app, List<string> uids)
         {

@@ -117,7 +117,7 @@ namespace NorviNix
                             if (!SetP(ar, L != null ? 1 : 0, $"REBAR_SYSTEM_ACTIVE_{face}_DIR_{d}")) areaMiss.Add($"activa {face} {d}");
                             if (L == null) continue;
                             if (!SetP(ar, Nearest(barTypes, L.Dia).Id, $"REBAR_SYSTEM_BAR_TYPE_{face}_DIR_{d}")) areaMiss.Add($"varilla {face} {d}");
-                            if (!SetP(ar, L.S / 30.48, $"REBAR_SYSTEM_SPACING_{face}_DIR_{d}")) areaMiss.Add($"separación {face} {d}");
+                            if (!SetP(ar, L.S / FT, $"REBAR_SYSTEM_SPACING_{face}_DIR_{d}")) areaMiss.Add($"separación {face} {d}");
                         }
                     SetP(ar, $"Seldezo · {brand}-malla", "ALL_MODEL_INSTANCE_COMMENTS");
                     SetP(ar, ps.Tag, "NUMBER_PARTITION_PARAM");
@@ -195,7 +195,7 @@ namespace NorviNix
                     // Un bastón de arriba se queda arriba: la caja de encuadre indica el lado de la losa
                     // donde quedó el cuerpo, y si quedó abajo se cambia de cara.
                     var bb = path.get_BoundingBox(null);
-                    if (bb != null && pth.Face == "top" && bb.Max.Z * 30.48 < slabTop - 6)
+                    if (bb != null && pth.Face == "top" && bb.Max.Z * FT < slabTop - 6)
                     {
                         var pf = Bip(path, "PATH_REIN_FACE_SLAB");
                         if (pf != null && !pf.IsReadOnly) { pf.Set(pf.AsInteger() == 0 ? 1 : 0); doc.Regenerate(); }
