@@ -84,9 +84,9 @@ namespace NorviNix
             wipe.AddRange(data.GetPathReinforcementsInHost().Where(a => Comment(a).StartsWith("Seldezo")).Select(a => a.Id));
             if (wipe.Count > 0) { doc.Delete(wipe); res.Deleted += wipe.Count; }
 
-            string brand = ps.Tag.Replace("-", "");
+            string markBase = ps.Tag.Replace("-", "");
             bool usedArea = false;
-            bool IsGrid(string mark) => mark == brand + "-IX" || mark == brand + "-IY" || mark == brand + "-SX" || mark == brand + "-SY";
+            bool IsGrid(string mark) => mark == markBase + "-IX" || mark == markBase + "-IY" || mark == markBase + "-SX" || mark == markBase + "-SY";
 
             // 2. Refuerzo de área — las mallas IX/IY/SX/SY de la lámina, sobre el primer contorno que
             //    manda el Estudio.
@@ -119,7 +119,7 @@ namespace NorviNix
                             if (!SetP(ar, Nearest(barTypes, L.Dia).Id, $"REBAR_SYSTEM_BAR_TYPE_{face}_DIR_{d}")) areaMiss.Add($"varilla {face} {d}");
                             if (!SetP(ar, L.S / FT, $"REBAR_SYSTEM_SPACING_{face}_DIR_{d}")) areaMiss.Add($"separación {face} {d}");
                         }
-                    SetP(ar, $"Seldezo · {brand}-malla", "ALL_MODEL_INSTANCE_COMMENTS");
+                    SetP(ar, $"Seldezo · {markBase}-malla", "ALL_MODEL_INSTANCE_COMMENTS");
                     SetP(ar, ps.Tag, "NUMBER_PARTITION_PARAM");
                     if (areaMiss.Count > 0)
                         res.Warnings.Add($"{ps.Tag}: en el Refuerzo de área no se pudo fijar {string.Join(", ", areaMiss)}; revísalo en sus propiedades.");
@@ -131,7 +131,7 @@ namespace NorviNix
 
                     res.Sets += ps.Area.Layers.Count;
                     res.Created += ps.All.Where(s => IsGrid(s.Mark)).Sum(s => Math.Max(1, s.N));
-                    res.Shapes[$"{brand}-malla"] = "Refuerzo de área";
+                    res.Shapes[$"{markBase}-malla"] = "Refuerzo de área";
                     usedArea = true;
                 }
                 catch (Exception e)
