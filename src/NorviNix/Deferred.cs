@@ -110,7 +110,7 @@ namespace NorviNix
                             if (!fam.IsActive) fam.Activate();
                             foreach (var o in list)
                             {
-                                var host = (Wall)walls[(int)o[0]];
+                                var host = walls[(int)o[0]];
                                 var fi = doc.Create.NewFamilyInstance(
                                     new XYZ(o[1] / 30.48, o[2] / 30.48, lv.Elevation + o[3] / 30.48),
                                     fam, host, lv, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
@@ -189,11 +189,10 @@ namespace NorviNix
                             max = new[] { bb.Max.X * 30.48, bb.Max.Y * 30.48, bb.Max.Z * 30.48 }.Select(x => Math.Round(x,1)).ToArray()
                         });
                     }
-                    var m = map as Dictionary<string, object>;
-                    m.Remove("snap");
-                    m["images"] = imgs;
-                    m["boxes"] = boxes;
-                    return m;
+                    map.Remove("snap");
+                    map["images"] = imgs;
+                    map["boxes"] = boxes;
+                    return map;
                 }
                 catch (Exception e) { return new Dictionary<string, object> { ["ok"] = false, ["error"] = e.ToString() }; }
                 finally { tg.RollBack(); }
@@ -236,9 +235,8 @@ namespace NorviNix
                         eo.SetViewsAndSheets(new List<ElementId> { v3.Id });
                         doc.ExportImage(eo);
                     }
-                    var result = map as Dictionary<string, object>;
-                    result.Remove("snap");
-                    return result;
+                    map.Remove("snap");
+                    return map;
                 }
                 catch (Exception e) { return new Dictionary<string, object> { ["ok"] = false, ["error"] = e.ToString() }; }
                 finally { tg.RollBack(); }
