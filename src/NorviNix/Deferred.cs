@@ -148,11 +148,11 @@ namespace NorviNix
                             v3.DetailLevel = ViewDetailLevel.Fine;
                             // orientar la cámara dejando Z arriba; en la vista superior el eje arriba es Y
                             var vdE = r.dir.Normalize(); var vdC = -vdE;
-                            var upC = Math.Abs(vdC.Z) > 0.99 ? XYZ.BasisY : except(XYZ.BasisZ);
+                            var upC = Math.Abs(vdC.Z) > 0.99 ? XYZ.BasisY : PerpToView(XYZ.BasisZ);
                             if (upC.Z < 0) upC = -upC;
                             if (Math.Abs(vdC.Z) > 0.99) upC = XYZ.BasisY;
                             v3.SetOrientation(new ViewOrientation3D(vdE * 100.0, upC, vdC));
-                            XYZ except(XYZ basis) { return basis.CrossProduct(vdC).CrossProduct(vdC).Negate().Normalize(); }
+                            XYZ PerpToView(XYZ basis) { return basis.CrossProduct(vdC).CrossProduct(vdC).Negate().Normalize(); }
                             v3.IsolateElementsTemporary(r.set);
                             v3.ConvertTemporaryHideIsolateToPermanent();
                             // muros con transparencia
