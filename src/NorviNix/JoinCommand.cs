@@ -17,9 +17,9 @@ namespace NorviNix
             var doc = data.Application.ActiveUIDocument?.Document;
             if (doc == null) return Result.Cancelled;
             var w = Ui.Win("Unir geometría", 440, 380);
-            var (root, btns, status) = Ui.Frame(w);
+            var (body, btns, status) = Ui.Frame(w);
 
-            root.Children.Add(Ui.Note("Une lo que se toca y deja el orden de corte de arriba hacia abajo (lo de arriba corta a lo de abajo):"));
+            body.Children.Add(Ui.Note("Une lo que se toca y deja el orden de corte de arriba hacia abajo (lo de arriba corta a lo de abajo):"));
             var names = new Dictionary<BuiltInCategory, string>
             {
                 [BuiltInCategory.OST_StructuralFoundation] = "Cimentación",
@@ -39,9 +39,9 @@ namespace NorviNix
             DockPanel.SetDock(arrows, Dock.Right);
             grid.Children.Add(arrows);
             grid.Children.Add(order);
-            root.Children.Add(grid);
+            body.Children.Add(grid);
             var scope = Ui.Combo(new[] { "Vista activa", "Todo el modelo" });
-            root.Children.Add(Ui.Row(Ui.Lab("En", 90), scope));
+            body.Children.Add(Ui.Row(Ui.Lab("En", 90), scope));
 
             var run = Ui.Btn("Unir"); var cl = Ui.Btn("Cerrar", false);
             btns.Children.Add(cl); btns.Children.Add(run);

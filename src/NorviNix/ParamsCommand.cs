@@ -19,16 +19,16 @@ namespace NorviNix
             if (ids.Count == 0) { TaskDialog.Show("Seldezo · Parámetros", "Selecciona primero los elementos (puedes usar «Seleccionar»)."); return Result.Cancelled; }
 
             var w = Ui.Win("Parámetros", 500, 470);
-            var (root, btns, status) = Ui.Frame(w);
-            root.Children.Add(Ui.Note($"{ids.Count} elemento(s) seleccionado(s)."));
+            var (body, btns, status) = Ui.Frame(w);
+            body.Children.Add(Ui.Note($"{ids.Count} elemento(s) seleccionado(s)."));
             var editables = Tools.ParamNames(doc, ids, writableOnly: true);
             var readable = Tools.ParamNames(doc, ids, writableOnly: false);
             var prm = Ui.Combo(editables, editables.Contains("Comentarios") ? "Comentarios" : (editables.Contains("Comments") ? "Comments" : null), true, 260);
-            root.Children.Add(Ui.H("Parámetro a llenar"));
-            root.Children.Add(Ui.Row(prm));
+            body.Children.Add(Ui.H("Parámetro a llenar"));
+            body.Children.Add(Ui.Row(prm));
             var mode = Ui.Combo(new[] { "Poner un valor", "Copiar de otro parámetro", "Agregar prefijo / sufijo", "Buscar y reemplazar", "Numerar" }, "Poner un valor", false, 260);
-            root.Children.Add(Ui.H("Qué hacer"));
-            root.Children.Add(Ui.Row(mode));
+            body.Children.Add(Ui.H("Qué hacer"));
+            body.Children.Add(Ui.Row(mode));
             var v1 = Ui.Box("", 160); var v2 = Ui.Box("", 160);
             var from = Ui.Combo(readable, null, true, 260);
             var start = Ui.Box("1", 50); var step = Ui.Box("1", 50); var dig = Ui.Box("0", 50);
@@ -37,7 +37,7 @@ namespace NorviNix
             var rf = Ui.Row(Ui.Lab("Desde", 90), from);
             var rn = Ui.Row(Ui.Lab("Inicio", 90), start, Ui.Lab("Paso", 40), step, Ui.Lab("Dígitos", 55), dig);
             var hint = Ui.Note("");
-            foreach (var e in new UIElement[] { r1, r2, rf, rn, hint }) root.Children.Add(e);
+            foreach (var e in new UIElement[] { r1, r2, rf, rn, hint }) body.Children.Add(e);
             void UpdateMode()
             {
                 int m = mode.SelectedIndex;

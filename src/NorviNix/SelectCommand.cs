@@ -17,21 +17,21 @@ namespace NorviNix
             if (doc == null) return Result.Cancelled;
             var v = doc.ActiveView;
             var w = Ui.Win("Seleccionar", 520, 640);
-            var (root, btns, status) = Ui.Frame(w);
+            var (body, btns, status) = Ui.Frame(w);
 
             var cats = new Ui.CheckList(Ui.ModelCategories(doc));
             var scope = Ui.Combo(new[] { "Vista activa", "Todo el modelo" });
-            root.Children.Add(Ui.Row(Ui.Lab("Buscar en", 90), scope));
-            root.Children.Add(Ui.H("Categorías (ninguna = todas)"));
-            root.Children.Add(cats.Panel);
+            body.Children.Add(Ui.Row(Ui.Lab("Buscar en", 90), scope));
+            body.Children.Add(Ui.H("Categorías (ninguna = todas)"));
+            body.Children.Add(cats.Panel);
 
             var lvls = new[] { "" }.Concat(new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
                 .OrderBy(l => l.Elevation).Select(l => l.Name)).ToList();
             var lvl = Ui.Combo(lvls, "", false, 220);
             var typ = Ui.Box("", 220);
-            root.Children.Add(Ui.H("Condiciones"));
-            root.Children.Add(Ui.Row(Ui.Lab("Nivel", 90), lvl));
-            root.Children.Add(Ui.Row(Ui.Lab("Tipo contiene", 90), typ));
+            body.Children.Add(Ui.H("Condiciones"));
+            body.Children.Add(Ui.Row(Ui.Lab("Nivel", 90), lvl));
+            body.Children.Add(Ui.Row(Ui.Lab("Tipo contiene", 90), typ));
             var prm = Ui.Combo(new string[0], "", true, 200);
             var op = Ui.Combo(new[] { "=", "≠", "contiene", "empieza", ">", "<", "vacío", "lleno" }, "=", false, 80);
             var val = Ui.Box("", 120);
@@ -46,11 +46,11 @@ namespace NorviNix
                 prm.Text = prev;
             }
             LoadParams();
-            root.Children.Add(Ui.Row(Ui.Lab("Parámetro", 90), prm));
-            root.Children.Add(Ui.Row(Ui.Lab("", 90), op, val));
-            root.Children.Add(Ui.Note("Ejemplos: «Marca» = T-1 · «Seldezo Marca» empieza C- · «Longitud» > 6 · «Comentarios» vacío"));
+            body.Children.Add(Ui.Row(Ui.Lab("Parámetro", 90), prm));
+            body.Children.Add(Ui.Row(Ui.Lab("", 90), op, val));
+            body.Children.Add(Ui.Note("Ejemplos: «Marca» = T-1 · «Seldezo Marca» empieza C- · «Longitud» > 6 · «Comentarios» vacío"));
             var add = Ui.Chk("Agregar a la selección actual", false);
-            root.Children.Add(Ui.Row(add));
+            body.Children.Add(Ui.Row(add));
 
             var go = Ui.Btn("Seleccionar"); var cl = Ui.Btn("Cerrar", false);
             btns.Children.Add(cl); btns.Children.Add(go);
