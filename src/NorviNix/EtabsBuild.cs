@@ -146,12 +146,12 @@ namespace NorviNix
             var ids = new List<ElementId>();
             int created = 0, reused = 0, nLv = 0, nGrid = 0;
 
-            using (var txx = new Transaction(doc, "Seldezo · modelo de ETABS"))
+            using (var tx = new Transaction(doc, "Seldezo · modelo de ETABS"))
             {
-                txx.Start();
-                var fho = txx.GetFailureHandlingOptions();
+                tx.Start();
+                var fho = tx.GetFailureHandlingOptions();
                 fho.SetFailuresPreprocessor(new Quiet());
-                txx.SetFailureHandlingOptions(fho);
+                tx.SetFailureHandlingOptions(fho);
 
                 var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().ToList();
                 Level EnsureLevel(double zcm, string name)
@@ -223,7 +223,7 @@ namespace NorviNix
                     catch (Exception ex) { notes.Add($"Trabe {b.Mark}: {ex.Message}"); }
                 }
 
-                txx.Commit();
+                tx.Commit();
             }
             // ── PERFILES DE ACERO (en su propia transacción) ──
             int steelN = 0, solidN = 0;
