@@ -174,9 +174,9 @@ static class Apply
         // Viga → marca + sección; lo demás → marca, sección, armado y estribos (sin estribos en cimentación).
         if (cat == (long)BuiltInCategory.OST_StructuralFraming)
             return string.IsNullOrEmpty(l.Seccion) ? marca : $"{marca} ({l.Seccion})";
-        var linf = new[] { marca, l.Seccion, l.Armado, cat == (long)BuiltInCategory.OST_StructuralFoundation ? null : l.Estribos }
+        var lineas = new[] { marca, l.Seccion, l.Armado, cat == (long)BuiltInCategory.OST_StructuralFoundation ? null : l.Estribos }
             .Where(x => !string.IsNullOrWhiteSpace(x));
-        return string.Join("\n", linf);
+        return string.Join("\n", lineas);
     }
 
     static XYZ Pt(double[] p) => new(p[0] / FT, p[1] / FT, p[2] / FT);
