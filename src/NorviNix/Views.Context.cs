@@ -157,11 +157,11 @@ public static partial class Views
     /// Campo de un listado que la categoría puede no admitir: si no está,
     /// devuelve null y el resto del listado sigue adelante.
     /// </summary>
-    static ScheduleField TryField(BuiltInParameter bip, string head, bool total, ref ScheduleHelper f)
+    static ScheduleField TryField(BuiltInParameter bip, string head, bool total, ref ScheduleHelper sh)
     {
-        var fd = f.fields.FirstOrDefault(x => x.ParameterId == new ElementId(bip));
+        var fd = sh.fields.FirstOrDefault(x => x.ParameterId == new ElementId(bip));
         if (fd == null) return null;
-        var fl = f.def.AddField(fd);
+        var fl = sh.def.AddField(fd);
         fl.ColumnHeading = head;
         if (total) { try { fl.DisplayType = ScheduleFieldDisplayType.Totals; } catch { } }
         return fl;

@@ -30,16 +30,16 @@ public static partial class Views
         foreach (var (item, curve) in curves)
         {
             XYZ p0 = curve.GetEndPoint(0), p1 = curve.GetEndPoint(1);
-            double len = Dist2(p0, p1);
+            double len = DistXY(p0, p1);
             if (len > 6.6) continue;
             var dir = new XYZ(p1.X - p0.X, p1.Y - p0.Y, 0).Normalize();
             foreach (var (other, otherCurve) in curves)
             {
                 if (ReferenceEquals(other, item) || other.Text != item.Text) continue;
                 XYZ q0 = otherCurve.GetEndPoint(0), q1 = otherCurve.GetEndPoint(1);
-                if (Dist2(q0, q1) <= len) continue;
+                if (DistXY(q0, q1) <= len) continue;
                 var otherDir = new XYZ(q1.X - q0.X, q1.Y - q0.Y, 0).Normalize();
-                if (new[] { Dist2(p0, q0), Dist2(p0, q1), Dist2(p1, q0), Dist2(p1, q1) }.Min() < 0.5
+                if (new[] { DistXY(p0, q0), DistXY(p0, q1), DistXY(p1, q0), DistXY(p1, q1) }.Min() < 0.5
                     && Math.Abs(dir.X * otherDir.X + dir.Y * otherDir.Y) > 0.995
                     && Math.Abs(p0.Z - q0.Z) < 1)
                 {
@@ -83,7 +83,7 @@ public static partial class Views
                 double k = view.Scale * MM;
                 double offset = mark.W / FT / 2 + 2.2 * k;
                 double half = (mark.Text?.Length ?? 6) * 2.5 * 0.55 * k / 2 + 1 * k;
-                double span = Dist2(start, end);
+                double span = DistXY(start, end);
                 if (!placedByView.TryGetValue(view.Id, out var placed))
                     placedByView[view.Id] = placed = new List<(XYZ at, XYZ dir, double half)>();
 
@@ -182,12 +182,12 @@ public static partial class Views
         return framing;
     }
 
-    private static double Dist2(XYZ p, XYZ q) => Math.Sqrt((p.X - q.X) * (p.X - q.X) + (p.Y - q.Y) * (p.Y - q.Y));
+    private static double DistXY(XYZ p, XYZ q) => Math.Sqrt((p.X - q.X) * (p.X - q.X) + (p.Y - q.Y) * (p.Y - q.Y));
 
-    private static double SegDist2(XYZ p, XYZ a, XYZ b)
+    private static double SegDistXY(XYZ p, XYZ a, XYZ b)
     {
         double ex = b.X - a.X, ey = b.Y - a.Y, d2 = ex * ex + ey * ey;
-        if (d2 < 1e-9) return Dist2(p, a);
+        if (d2 < 1e-9) return DistXY(p, a);
         double t = Math.Max(0, Math.Min(1, ((p.X - a.X) * ex + (p.Y - a.Y) * ey) / d2));
         return Math.Sqrt(Math.Pow(p.X - a.X - t * ex, 2) + Math.Pow(p.Y - a.Y - t * ey, 2));
     }
@@ -220,7 +220,7 @@ public static partial class Views
                     var p = new XYZ(sx > 0 ? bb.Max.X + 1.2 : bb.Min.X - 1.2,
                                     sy > 0 ? bb.Max.Y + 1.2 : bb.Min.Y - 1.2, zTag);
                     double dEnd = 9, dSeg = 9;
-                    foreach (var q in fr) { dEnd = Math.Min(dEnd, Dist2(p, q.mid)); dSeg = Math.Min(dSeg, SegDist2(p, q.a, q.b)); }
+                    foreach (var q in fr) { dEnd = Math.Min(dEnd, DistXY(p, q.mid)); dSeg = Math.Min(dSeg, SegDistXY(p, q.a, q.b)); }
                     double s = Math.Min(dEnd, 4) + 0.7 * Math.Min(dSeg, 1.5) + (sx > 0 && sy > 0 ? 0.05 : 0);
                     if (s > bestScore) { bestScore = s; best = p; }
                 }
@@ -287,20 +287,20 @@ public static partial class Views
             }
             return f;
         }
-        var bg = F(BuiltInParameter.REBAR_ELEM_HOST_MARK, "ELEMENTO", false, null, 1);
+        var elem = F(BuiltInParameter.REBAR_ELEM_HOST_MARK, "ELEMENTO", false, null, 1);
         var dia = F(BuiltInParameter.REBAR_BAR_DIAMETER, "Ø (mm)", false, UnitTypeId.Millimeters, 0.1);
         F(BuiltInParameter.REBAR_ELEM_QUANTITY_OF_BARS, "PIEZAS", true, null, 1);
         F(BuiltInParameter.REBAR_ELEM_TOTAL_LENGTH, "LONGITUD (m)", true, UnitTypeId.Meters, 0.01);
         AddPeso(def, fields, doc);
         // Sólo las barras de Seldezo (comentario) entran en la pestaña.
-        var mark = fields.FirstOrDefault(x => x.ParameterId == new ElementId(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS));
-        if (mark != null)
+        var comments = fields.FirstOrDefault(x => x.ParameterId == new ElementId(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS));
+        if (comments != null)
         {
-            var mf = def.AddField(mark);
-            mf.IsHidden = true;
-            def.AddFilter(new ScheduleFilter(mf.FieldId, ScheduleFilterType.BeginsWith, "Seldezo"));
+            var cf = def.AddField(comments);
+            cf.IsHidden = true;
+            def.AddFilter(new ScheduleFilter(cf.FieldId, ScheduleFilterType.BeginsWith, "Seldezo"));
         }
-        foreach (var f in new[] { bg, dia })
+        foreach (var f in new[] { elem, dia })
             if (f != null) def.AddSortGroupField(new ScheduleSortGroupField(f.FieldId));
         def.IsItemized = false; // filas agrupadas = totales por elemento y por Ø
         def.ShowGrandTotal = true;

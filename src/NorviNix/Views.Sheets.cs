@@ -92,7 +92,7 @@ namespace NorviNix
 
             string curKey = "";
 
-            Dictionary<string, SheetSpec> byName = (set.Sheets ?? new List<SheetSpec>())
+            Dictionary<string, SheetSpec> byKey = (set.Sheets ?? new List<SheetSpec>())
                 .Where(q => !string.IsNullOrEmpty(q.Key)).GroupBy(q => q.Key).ToDictionary(g => g.Key, g => g.First());
             List<string> present = views.Select(x => SheetKey(x.it)).Distinct().ToList();
             List<string> order = (set.Sheets ?? new List<SheetSpec>()).Select(q => q.Key).Distinct()
@@ -115,16 +115,16 @@ namespace NorviNix
                 List<(ViewItem it, View v)> items = views.Where(x => SheetKey(x.it) == key).ToList();
                 if (items.Count == 0) continue;
                 string kind = items[0].it.Kind;
-                string title = byName.TryGetValue(key, out SheetSpec sp) && !string.IsNullOrWhiteSpace(sp.Title) ? sp.Title.Trim() : Label(key, items[0].it);
+                string title = byKey.TryGetValue(key, out SheetSpec sp) && !string.IsNullOrWhiteSpace(sp.Title) ? sp.Title.Trim() : Label(key, items[0].it);
                 curKey = key;
 
                 List<(View v, bool close)> viewList = new List<(View, bool)>();
                 if (kind == "col")
                 {
                     // Cortes first, the last of them closing its group; the remaining views follow.
-                    List<(ViewItem it, View v)> es = items.Where(q => q.v.Name.EndsWith("Corte")).ToList();
-                    List<(ViewItem it, View v)> plans = items.Except(es).ToList();
-                    for (int i = 0; i < es.Count; i++) viewList.Add((es[i].v, i == es.Count - 1));
+                    List<(ViewItem it, View v)> cuts = items.Where(q => q.v.Name.EndsWith("Corte")).ToList();
+                    List<(ViewItem it, View v)> plans = items.Except(cuts).ToList();
+                    for (int i = 0; i < cuts.Count; i++) viewList.Add((cuts[i].v, i == cuts.Count - 1));
                     foreach ((ViewItem it, View v) p in plans) viewList.Add((p.v, false));
                 }
                 else
@@ -239,16 +239,16 @@ namespace NorviNix
             if (sched != null)
             {
                 if (notesSheet == null) curKey = "steel";        // a sheet of nothing but steel: give it the steel key
-                ViewSheet ns = notesSheet ?? AddSheet(byName.TryGetValue("steel", out SheetSpec sp2) && !string.IsNullOrWhiteSpace(sp2.Title) ? sp2.Title : T("steel"), 1);
+                ViewSheet ns = notesSheet ?? AddSheet(byKey.TryGetValue("steel", out SheetSpec sp2) && !string.IsNullOrWhiteSpace(sp2.Title) ? sp2.Title : T("steel"), 1);
                 var o = ns.Outline;
                 double sx = notesSheet != null ? o.Min.U + 0.55 * cx.SheetW : o.Min.U + 18.0 / 304.8;
                 try { ScheduleSheetInstance.Create(doc, ns.Id, sched.Id, new XYZ(sx, o.Max.V - 30.0 / 304.8, 0)); }
                 catch (Exception ex) { cx.Res.Warnings.Add("Resumen de acero en hoja: " + ex.Message); }
-                if (notesSheet != null && !(byName.TryGetValue("notes", out SheetSpec spn) && !string.IsNullOrWhiteSpace(spn.Title)))
+                if (notesSheet != null && !(byKey.TryGetValue("notes", out SheetSpec spn) && !string.IsNullOrWhiteSpace(spn.Title)))
                     try { notesSheet.Name = T("notesSteel"); } catch { }
             }
 
-            Number(cx, made, byName, set);
+            Number(cx, made, byKey, set);
             cx.Made = made.Select(m => (m.key + (m.k > 1 ? "#" + m.k : ""), m.s)).ToList();
             TitleData(cx, made.Select(m => m.s), set.Info);
 

@@ -111,7 +111,7 @@ namespace NorviNix
                     // cota del gancho: perpendicular al tramo, marca en cada pata y en la esquina de la zanca
                     XYZ m0 = Pt(rp.Axis[0]), m1 = Pt(rp.Axis[1]); // dos puntos del bastón a unidades internas
                     XYZ u = (pb - pa).Normalize();
-                    XYZ vRow = new XYZ(-u.Y, u.X, 0); // normal al tramo
+                    XYZ normal = new XYZ(-u.Y, u.X, 0); // normal al tramo
                     XYZ v0 = m1 - m0;
                     double cr2 = u.X * v0.Y - u.Y * v0.X;
                     XYZ cp = null;
@@ -125,17 +125,17 @@ namespace NorviNix
                     foreach (XYZ p in new System.Collections.Generic.List<XYZ> { pa, pb }.Concat(cp != null && !rp.Edge ? new[] { cp } : new XYZ[] { }))
                     {
                         // trazo invisible normal al tramo como referencia de cota
-                        XYZ one = p + vRow * (1.0 * s), two = p + vRow * (off + 1.5 * s);
+                        XYZ one = p + normal * (1.0 * s), two = p + normal * (off + 1.5 * s);
                         // S = posición del punto a lo largo del tramo
                         refs.Add(((p - pa).DotProduct(u), DLine(cx, call, f.W(one.X, one.Y), f.W(two.X, two.Y), INV)));
                     }
                     var srt = refs.Where(r => r.D != null).OrderBy(r => r.S).ToList();
                     if (srt.Count >= 2) try
                     {
-                        var rr = new ReferenceArray(); foreach (var u3 in srt) rr.Append(u3.D.GeometryCurve.Reference);
-                        XYZ d0 = pa + vRow * off, d2 = pb + vRow * off;
-                        if ((cx.Dim != null ? doc.Create.NewDimension(call, Line.CreateBound(f.W(d0.X, d0.Y), f.W(d2.X, d2.Y)), rr, cx.Dim)
-                                            : doc.Create.NewDimension(call, Line.CreateBound(f.W(d0.X, d0.Y), f.W(d2.X, d2.Y)), rr)) != null) cx.Res.Dims++;
+                        var rr = new ReferenceArray(); foreach (var r in srt) rr.Append(r.D.GeometryCurve.Reference);
+                        XYZ d0 = pa + normal * off, d1 = pb + normal * off;
+                        if ((cx.Dim != null ? doc.Create.NewDimension(call, Line.CreateBound(f.W(d0.X, d0.Y), f.W(d1.X, d1.Y)), rr, cx.Dim)
+                                            : doc.Create.NewDimension(call, Line.CreateBound(f.W(d0.X, d0.Y), f.W(d1.X, d1.Y)), rr)) != null) cx.Res.Dims++;
                     }
                     catch { }
                     DimAlong(cx, call, f, pa, pb, eq, -1);
@@ -149,10 +149,10 @@ namespace NorviNix
                 if (hp.Count < 3) continue;
                 var pts = hp.Select(p => Pt(p)).ToList();
                 double x1 = pts.Min(p => p.X), x2 = pts.Max(p => p.X);
-                double yb1 = pts.Min(p => p.Y), yb2 = pts.Max(p => p.Y);
-                DLine(cx, call, f.W(x1, yb1), f.W(x2, yb2), null);
-                DLine(cx, call, f.W(x1, yb2), f.W(x2, yb1), null);
-                Note(cx, call, f.W((x1 + x2) / 2, (yb1 + yb2) / 2), T("hole"), HorizontalTextAlignment.Center, VerticalTextAlignment.Middle, cx.Mark);
+                double y1 = pts.Min(p => p.Y), y2 = pts.Max(p => p.Y);
+                DLine(cx, call, f.W(x1, y1), f.W(x2, y2), null);
+                DLine(cx, call, f.W(x1, y2), f.W(x2, y1), null);
+                Note(cx, call, f.W((x1 + x2) / 2, (y1 + y2) / 2), T("hole"), HorizontalTextAlignment.Center, VerticalTextAlignment.Middle, cx.Mark);
             }
             return outViews;
         }
@@ -222,11 +222,11 @@ namespace NorviNix
                 double yy = y0 - i * rh;
                 try { var dc = doc.Create.NewDetailCurve(v, Line.CreateBound(P(x, yy), P(x + W, yy))); if (line != null && (i <= 1 || i == rows.Count)) dc.LineStyle = line; } catch { }
             }
-            double xx2 = x;
+            double xx = x;
             foreach (double wcol in cw.Concat(new double[1])) // verticales
             {
-                try { doc.Create.NewDetailCurve(v, Line.CreateBound(P(xx2, y0), P(xx2, y0 - rows.Count * rh))); } catch { }
-                xx2 += wcol * MM;
+                try { doc.Create.NewDetailCurve(v, Line.CreateBound(P(xx, y0), P(xx, y0 - rows.Count * rh))); } catch { }
+                xx += wcol * MM;
             }
             return y; // base de la tabla
         }

@@ -117,8 +117,8 @@ namespace NorviNix
         /// y unidades en centímetros; si no existe se duplica del primero lineal.</summary>
         private static DimensionType DimType(Document doc)
         {
-            static bool gen(DimensionType d) => d.StyleType == DimensionStyleType.Linear;
-            var all = new FilteredElementCollector(doc).OfClass(typeof(DimensionType)).Cast<DimensionType>().Where(gen).ToList();
+            static bool IsLinear(DimensionType d) => d.StyleType == DimensionStyleType.Linear;
+            var all = new FilteredElementCollector(doc).OfClass(typeof(DimensionType)).Cast<DimensionType>().Where(IsLinear).ToList();
             DimensionType dt = all.FirstOrDefault(d => d.Name == "Seldezo cm");
             if (dt == null)
             {
