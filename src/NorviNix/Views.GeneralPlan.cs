@@ -126,7 +126,7 @@ namespace NorviNix
             {
                 Element ed = doc.GetElement(uid);
                 BoundingBoxXYZ bd = ed?.get_BoundingBox(null);
-                if (bd == null || ed.Category?.Id.Value != -2001320L) continue;   // Armazón estructural
+                if (bd == null || ed.Category?.Id.Value != (long)BuiltInCategory.OST_StructuralFraming) continue;   // Armazón estructural
                 depth = Math.Max(depth, z - bd.Min.Z);
             }
             depth = Math.Max(depth + 0.5, 3.0);
@@ -347,12 +347,12 @@ namespace NorviNix
             {
                 try
                 {
-                    Line view_line = ((DatumPlane)g).GetCurvesInView(DatumExtentType.ViewSpecific, v).OfType<Line>().FirstOrDefault();
+                    Line view_line = g.GetCurvesInView(DatumExtentType.ViewSpecific, v).OfType<Line>().FirstOrDefault();
                     if (view_line == null) continue;
                     XYZ p0 = view_line.GetEndPoint(0), p1 = view_line.GetEndPoint(1);
                     if (Math.Abs(p0.Z - p1.Z) < 0.01) continue;          // horizontal: no se toca
                     bool lowTop = p1.Z > p0.Z;
-                    ((DatumPlane)g).SetCurveInView(DatumExtentType.ViewSpecific, v,
+                    g.SetCurveInView(DatumExtentType.ViewSpecific, v,
                         Line.CreateBound(new XYZ(p0.X, p0.Y, lowTop ? zLo : zHi), new XYZ(p1.X, p1.Y, lowTop ? zHi : zLo)));
                 }
                 catch { }
