@@ -157,7 +157,7 @@ public static partial class Views
                     {
                         if (si < above.Count && !string.IsNullOrEmpty(above[si]))
                         {
-                            (string ab1, string ab2) = Bilingue(above[si]);
+                            (string ab1, string ab2) = SplitAboveBelow(above[si]);
                             seg.Above = ab1; if (ab2 != "") seg.Below = ab2;
                         }
                         si++;
@@ -165,7 +165,7 @@ public static partial class Views
                 }
                 else if (above.Count > 0 && !string.IsNullOrEmpty(above[0]))
                 {
-                    (string one, string two) = Bilingue(above[0]);
+                    (string one, string two) = SplitAboveBelow(above[0]);
                     d.Above = one; if (two != "") d.Below = two;
                 }
             }

@@ -63,11 +63,11 @@ public static partial class Views
     }
 
     /// <summary>Segmento en milímetros respecto al origen del marco, redondeado a la décima.</summary>
-    static double[] ToMm(double ax, double ay, double bx, double by, ref fv f)
+    static double[] ToMm(double ax, double ay, double bx, double by, ref FrameOrigin f)
         => [Math.Round((ax - f.x0) / MM, 1), Math.Round((ay - f.y0) / MM, 1), Math.Round((bx - f.x0) / MM, 1), Math.Round((by - f.y0) / MM, 1)];
 
     /// <summary>Llave única por aparición: el id con su número de orden.</summary>
-    static string UniqueKey(string idv, ref fy f)
+    static string UniqueKey(string idv, ref KeyCount f)
     {
         f.count.TryGetValue(idv, out int n); f.count[idv] = n + 1; return idv + "|" + n;
     }
@@ -78,7 +78,7 @@ public static partial class Views
 
     /// <summary>Recorre la geometría (también la de sus ejemplares) y guarda las
     /// caras planas perpendiculares al eje que quedan más abajo y más arriba sobre él.</summary>
-    static void EndFaces(GeometryElement ge, Transform tr, ref gr g)
+    static void EndFaces(GeometryElement ge, Transform tr, ref ExtremeFaces g)
     {
         foreach (GeometryObject o in ge)
         {
@@ -112,7 +112,7 @@ public static partial class Views
     }
 
     /// <summary>Cota entre ejes: con menos de dos no hay cota; cuenta las creadas.</summary>
-    static Dimension GridDim(IEnumerable<Grid> gs, Autodesk.Revit.DB.Line ln, ref ej e)
+    static Dimension GridDim(IEnumerable<Grid> gs, Autodesk.Revit.DB.Line ln, ref GridDimTarget e)
     {
         var ra = new ReferenceArray();
         foreach (var g in gs) ra.Append(new Reference(g));
@@ -135,11 +135,11 @@ public static partial class Views
     /// el total de la columna y el formato de sus unidades. Devuelve null si
     /// el parámetro no está entre los campos que la categoría deja listar.
     /// </summary>
-    static ScheduleField AddField(BuiltInParameter bip, string head, bool total = false, ForgeTypeId unit = null, double acc = 1.0, ScheduleHelper e = default)
+    static ScheduleField AddField(BuiltInParameter bip, string head, bool total = false, ForgeTypeId unit = null, double acc = 1.0, ScheduleHelper sh = default)
     {
-        var fd = e.fields.FirstOrDefault(x => x.ParameterId == new ElementId(bip));
+        var fd = sh.fields.FirstOrDefault(x => x.ParameterId == new ElementId(bip));
         if (fd == null) return null;
-        var f = e.def.AddField(fd);
+        var f = sh.def.AddField(fd);
         f.ColumnHeading = head;
         if (total) { try { f.DisplayType = ScheduleFieldDisplayType.Totals; } catch { } }
         if (unit != null)

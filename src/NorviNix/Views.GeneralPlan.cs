@@ -170,7 +170,7 @@ namespace NorviNix
             catch { }
 
             GeneralGraphics(doc, v, false);
-            PlanGraphicsPlus(doc, v);
+            GeneralPlanGraphics(doc, v);
             UseTemplate(cx, v, TplPlan);
 
             // Cotas entre ejes y total del enrejado.

@@ -15,14 +15,14 @@ public static partial class Views
     {
         public ScheduleDefinition def;
         public IList<SchedulableField> fields;
-        public ScheduleField Field(BuiltInParameter bip, string head, bool totaled = false) => AddField(bip, head, totaled, e: this);
+        public ScheduleField Field(BuiltInParameter bip, string head, bool totaled = false) => AddField(bip, head, totaled, sh: this);
     }
 
     // Parámetros por referencia: origen del marco, conteo de llaves, caras extremas y destino de cotas de ejes.
-    struct fv { public double x0, y0; }
-    struct fy { public Dictionary<string, int> count; }
-    struct gr { public XYZ axis; public double dlo, dhi; public PlanarFace lo, hi; }
-    struct ej { public Ctx cx; public Document doc; public View v; }
+    struct FrameOrigin { public double x0, y0; }
+    struct KeyCount { public Dictionary<string, int> count; }
+    struct ExtremeFaces { public XYZ axis; public double dlo, dhi; public PlanarFace lo, hi; }
+    struct GridDimTarget { public Ctx cx; public Document doc; public View v; }
 
     private const int FoundCat = (int)BuiltInCategory.OST_StructuralFoundation;
     // Clase de las zapatas cuya clave va en la Marca del ejemplar y no en la marca de tipo.
@@ -56,7 +56,7 @@ public static partial class Views
     }
 
     // Planta general: disciplina estructural (trabes bajo la losa a trazos) y sin cimentación.
-    private static void PlanGraphicsPlus(Document doc, View v)
+    private static void GeneralPlanGraphics(Document doc, View v)
     {
         try { v.Discipline = ViewDiscipline.Structural; } catch { }
         Hide(v, BuiltInCategory.OST_StructuralFoundation);
@@ -192,7 +192,7 @@ public static partial class Views
     }
 
     // Texto de tramo «arriba|abajo» (o en dos líneas): la primera parte va sobre la cota, la segunda debajo.
-    private static (string, string) Bilingue(string s)
+    private static (string, string) SplitAboveBelow(string s)
     {
         int i = s.IndexOfAny(new[] { '|', '\n' });
         return i < 0 ? (s.Trim(), "") : (s[..i].Trim(), s[(i + 1)..].Trim());

@@ -13,7 +13,7 @@ namespace NorviNix
     {
         /// <summary>
         /// Cota encadenada sobre trazos ya dibujados, a la altura y del marco f.
-        /// above[i] (opcional): texto del tramo i, repartido entre Above y Below por Bilingue.
+        /// above[i] (opcional): texto del tramo i, repartido entre Above y Below por SplitAboveBelow.
         /// </summary>
         static Dimension Chain(Ctx cx, View v, Frame f, System.Collections.Generic.List<(double S, DetailCurve D)> refs, double y, System.Collections.Generic.IList<string> above = null)
         {
@@ -41,7 +41,7 @@ namespace NorviNix
                         {
                             if (i < above.Count && !string.IsNullOrEmpty(above[i]))
                             {
-                                var (m, b) = Bilingue(above[i]);
+                                var (m, b) = SplitAboveBelow(above[i]);
                                 sg.Above = m; if (b != "") sg.Below = b;
                             }
                             i++;
@@ -49,7 +49,7 @@ namespace NorviNix
                     }
                     else if (above.Count > 0 && !string.IsNullOrEmpty(above[0]))
                     {
-                        var (m, b) = Bilingue(above[0]);
+                        var (m, b) = SplitAboveBelow(above[0]);
                         dim.Above = m; if (b != "") dim.Below = b;
                     }
                 }
@@ -183,7 +183,7 @@ namespace NorviNix
         /// </summary>
         static void GridDims(Ctx cx, View v, Frame f, (double minx, double maxx, double miny, double maxy) hb)
         {
-            Document doc = cx.Doc; double s = f.K; var e = new ej { cx = cx, doc = doc, v = v };
+            Document doc = cx.Doc; double s = f.K; var e = new GridDimTarget { cx = cx, doc = doc, v = v };
             var vx = new System.Collections.Generic.List<(double X, Grid G)>();
             var vy = new System.Collections.Generic.List<(double Y, Grid G)>();
             foreach (Grid g in new FilteredElementCollector(doc, v.Id).OfClass(typeof(Grid)).Cast<Grid>())
