@@ -14,7 +14,7 @@ public static class Params
     public static string Rotulo => Brand.P + " Rótulo";
     public static string Peso => Brand.P + " Peso";
     public static string Hoja => Brand.P + " Hoja";
-    public static string MarcaZ => Brand.P + " NDZ";
+    public static string Ndz => Brand.P + " NDZ";
     public static string Clave => Brand.P + " Clave";
     public static string Clase => Brand.P + " Clase";
 
@@ -40,7 +40,7 @@ public static class Params
             (Armado, txt, Hosts.Concat(new[] { BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_Conduit }).ToArray(), null),
             (Rotulo, txt, bars, null), (Peso, SpecTypeId.Number, bars, null),
             (Hoja, txt, new[] { BuiltInCategory.OST_Sheets }, null),
-            (MarcaZ, SpecTypeId.Length, foots, null), (Clave, txt, foots, null), (Clase, txt, foots, null),
+            (Ndz, SpecTypeId.Length, foots, null), (Clave, txt, foots, null), (Clase, txt, foots, null),
             (Etiqueta, txt, Hosts.Append(BuiltInCategory.OST_Rebar).ToArray(), EtiquetaGuid),
         };
     }

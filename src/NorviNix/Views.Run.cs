@@ -21,11 +21,11 @@ public static partial class Views
 
         var foots = new FilteredElementCollector(doc)
             .OfCategory(BuiltInCategory.OST_StructuralFoundation).WhereElementIsNotElementType()
-            .Where(x => x.LookupParameter(Params.MarcaZ).HasValue
+            .Where(x => x.LookupParameter(Params.Ndz).HasValue
                      && !string.IsNullOrEmpty(x.LookupParameter(Params.Clave).AsString()))
             .Select(x => (mixed: Params.S(x, Params.Clase) == MixedClass,
                           tipo: Params.S(x, Params.Clave),
-                          ndz:  x.LookupParameter(Params.MarcaZ).AsDouble()))
+                          ndz:  x.LookupParameter(Params.Ndz).AsDouble()))
             .ToList();
 
         var existing = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>()

@@ -253,7 +253,7 @@ public class ViewsTests
             using var t = new Transaction(b.Doc, "claves"); t.Start();
             Params.Ensure(b.Doc);
             b.Doc.GetElement(z.GetTypeId()).get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK)?.Set(clave);
-            Params.Set(z, Params.Clave, clave); Params.Get(z, Params.MarcaZ).Set(ndz);
+            Params.Set(z, Params.Clave, clave); Params.Get(z, Params.Ndz).Set(ndz);
             t.Commit(); return 0;
         });
         var views = b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(View)).Cast<View>().Where(v => !v.IsTemplate).Select(v => v.Name).ToList());
