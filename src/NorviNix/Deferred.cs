@@ -94,12 +94,12 @@ namespace NorviNix
                         WallType wt = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>()
                             .FirstOrDefault(w => w.Name == "Seldezo prueba Block 15") ?? (WallType)basic.Duplicate("Seldezo prueba Block 15");
                         var cs = CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure,
-                            req.T / 30.48, ElementId.InvalidElementId);
+                            req.T / Extract.FT, ElementId.InvalidElementId);
                         wt.SetCompoundStructure(cs);
                         foreach (var w in req.Walls)
                             walls.Add(Wall.Create(doc, Line.CreateBound(
-                                new XYZ(w[0] / 30.48, w[1] / 30.48, lv.Elevation),
-                                new XYZ(w[2] / 30.48, w[3] / 30.48, lv.Elevation)), wt.Id, lv.Id, req.H / 30.48, 0, false, false));
+                                new XYZ(w[0] / Extract.FT, w[1] / Extract.FT, lv.Elevation),
+                                new XYZ(w[2] / Extract.FT, w[3] / Extract.FT, lv.Elevation)), wt.Id, lv.Id, req.H / Extract.FT, 0, false, false));
                         doc.Regenerate();
                         // aberturas alojadas en su muro, con el primer tipo de la categoría
                         Action<List<double[]>, BuiltInCategory> ins = (list, cat) =>
@@ -112,7 +112,7 @@ namespace NorviNix
                             {
                                 var host = walls[(int)o[0]];
                                 var fi = doc.Create.NewFamilyInstance(
-                                    new XYZ(o[1] / 30.48, o[2] / 30.48, lv.Elevation + o[3] / 30.48),
+                                    new XYZ(o[1] / Extract.FT, o[2] / Extract.FT, lv.Elevation + o[3] / Extract.FT),
                                     fam, host, lv, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
                             }
                         };
@@ -185,8 +185,8 @@ namespace NorviNix
                         boxes.Add(new {
                             cat = el.Category?.Name,
                             name = el.Name,
-                            min = new[] { bb.Min.X * 30.48, bb.Min.Y * 30.48, bb.Min.Z * 30.48 }.Select(x => Math.Round(x,1)).ToArray(),
-                            max = new[] { bb.Max.X * 30.48, bb.Max.Y * 30.48, bb.Max.Z * 30.48 }.Select(x => Math.Round(x,1)).ToArray()
+                            min = new[] { bb.Min.X * Extract.FT, bb.Min.Y * Extract.FT, bb.Min.Z * Extract.FT }.Select(x => Math.Round(x,1)).ToArray(),
+                            max = new[] { bb.Max.X * Extract.FT, bb.Max.Y * Extract.FT, bb.Max.Z * Extract.FT }.Select(x => Math.Round(x,1)).ToArray()
                         });
                     }
                     map.Remove("snap");
