@@ -177,11 +177,11 @@ namespace NorviNix
             doc.Regenerate();
             Frame f = new Frame(v);                                      // escala final
             double k = f.K;
-            (double Item1, double Item2, double Item3, double Item4) box = new ValueTuple<double, double, double, double>(
+            (double x0, double x1, double y0, double y1) box = (
                 f.L(new XYZ(fx, fy, z)).X, f.L(new XYZ(ex, ey, z)).X,
                 f.L(new XYZ(fx, fy, z)).Y, f.L(new XYZ(ex, ey, z)).Y);
-            box = new ValueTuple<double, double, double, double>(Math.Min(box.Item1, box.Item2), Math.Max(box.Item1, box.Item2),
-                                                                 Math.Min(box.Item3, box.Item4), Math.Max(box.Item3, box.Item4));
+            box = (Math.Min(box.x0, box.x1), Math.Max(box.x0, box.x1),
+                   Math.Min(box.y0, box.y1), Math.Max(box.y0, box.y1));
             GridDims(cx, v, f, box);
             OverallGridDims(cx, v, f, box);
 
@@ -295,8 +295,8 @@ namespace NorviNix
                     if (refs == null) continue;
                     var box = Box(f, e);
                     Line line = conX
-                        ? Line.CreateBound(f.W(box.Item1 - 3 * k, box.Item3 - 4 * k), f.W(box.Item2 + 3 * k, box.Item3 - 4 * k))
-                        : Line.CreateBound(f.W(box.Item1 - 4 * k, box.Item3 - 3 * k), f.W(box.Item1 - 4 * k, box.Item4 + 3 * k));
+                        ? Line.CreateBound(f.W(box.X0 - 3 * k, box.Y0 - 4 * k), f.W(box.X1 + 3 * k, box.Y0 - 4 * k))
+                        : Line.CreateBound(f.W(box.X0 - 4 * k, box.Y0 - 3 * k), f.W(box.X0 - 4 * k, box.Y1 + 3 * k));
                     try
                     {
                         var ra = new ReferenceArray();

@@ -85,7 +85,7 @@ public class ColorCommand : IExternalCommand
                         },
                         new System.Windows.Controls.TextBlock { Text = $"{val}  ({n})" }));
                 }
-                status.Text = $"{legend.Count} valor(es), {legend.Sum(x => x.Item3)} elemento(s)"
+                status.Text = $"{legend.Count} valor(es), {legend.Sum(x => x.count)} elemento(s)"
                     + (leg.IsChecked == true ? $" · leyenda «Seldezo · Colores por {prm.Text}»" : "") + ".";
             }
             catch (Exception ex) { status.Text = ex.Message; }
