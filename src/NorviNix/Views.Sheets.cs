@@ -18,13 +18,13 @@ namespace NorviNix
             sched.Name = "Seldezo · Cédula de varillas";
             h.def = sched.Definition;
             h.fields = h.def.GetSchedulableFields();
-            ScheduleField fElem = h.Field((BuiltInParameter)(-1154614), "Elemento");
-            ScheduleField fMark = h.Field((BuiltInParameter)(-1010106), "Marca");
-            ScheduleField fDia = h.Field((BuiltInParameter)(-1017000), "Ø");
-            h.Field((BuiltInParameter)(-1017015), "Forma");
-            ScheduleField fLen = h.Field((BuiltInParameter)(-1017016), "Largo");
-            h.Field((BuiltInParameter)(-1017012), "Piezas", totaled: true);
-            h.Field((BuiltInParameter)(-1017005), "Largo total", totaled: true);
+            ScheduleField fElem = h.Field(BuiltInParameter.REBAR_ELEM_HOST_MARK, "Elemento");
+            ScheduleField fMark = h.Field(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "Marca");
+            ScheduleField fDia = h.Field(BuiltInParameter.REBAR_BAR_DIAMETER, "Ø");
+            h.Field(BuiltInParameter.REBAR_SHAPE, "Forma");
+            ScheduleField fLen = h.Field(BuiltInParameter.REBAR_ELEM_LENGTH, "Largo");
+            h.Field(BuiltInParameter.REBAR_ELEM_QUANTITY_OF_BARS, "Piezas", totaled: true);
+            h.Field(BuiltInParameter.REBAR_ELEM_TOTAL_LENGTH, "Largo total", totaled: true);
             AddPeso(h.def, h.fields, doc);
             if (fMark != null) h.def.AddFilter(new ScheduleFilter(fMark.FieldId, ScheduleFilterType.BeginsWith, "Seldezo"));
             foreach (ScheduleField c in new[] { fElem, fMark, fDia, fLen }) if (c != null) h.def.AddSortGroupField(new ScheduleSortGroupField(c.FieldId));
@@ -43,7 +43,7 @@ namespace NorviNix
                 if (baseType == null) return ElementId.InvalidElementId;
                 chosen = baseType.Duplicate("Seldezo sin título");
             }
-            TrySet(chosen, (BuiltInParameter)(-1005251), 0);
+            TrySet(chosen, BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL, 0);
             return chosen.Id;
         }
 

@@ -16,14 +16,14 @@ namespace Autodesk.Revit.DB
         OST_RvtLinks, OST_ProjectInformation, OST_GenericAnnotation, OST_SectionBox, OST_Cameras, OST_Elev, OST_Sections,
         OST_Callouts, OST_SectionHeads, OST_ReferenceLines, OST_CLines, OST_IOSModelGroups,
         OST_Furniture, OST_Casework, OST_PlumbingFixtures, OST_Railings,
-        // Los números que el complemento escribe tal cual (p. ej. «armazón estructural»).
+        // Con el número de Revit.
         OST_StructuralFraming = -2001320,
     }
 
     public enum BuiltInParameter : long
     {
         INVALID = -1,
-        ALL_MODEL_INSTANCE_COMMENTS = -1000100, ALL_MODEL_TYPE_MARK, ALL_MODEL_TYPE_NAME, ALL_MODEL_FAMILY_NAME,
+        ALL_MODEL_INSTANCE_COMMENTS = -1010106, ALL_MODEL_TYPE_MARK = -1000099, ALL_MODEL_TYPE_NAME, ALL_MODEL_FAMILY_NAME,
         SYMBOL_NAME_PARAM, ELEM_TYPE_PARAM, DOOR_NUMBER, CLEAR_COVER_BOTTOM, CLEAR_COVER_TOP, CLEAR_COVER_OTHER,
         FAMILY_BASE_LEVEL_PARAM, FAMILY_BASE_LEVEL_OFFSET_PARAM, FAMILY_TOP_LEVEL_PARAM, FAMILY_TOP_LEVEL_OFFSET_PARAM,
         FAMILY_LEVEL_PARAM, INSTANCE_REFERENCE_LEVEL_PARAM, LEVEL_PARAM, LEVEL_ELEV, WALL_BASE_CONSTRAINT, WALL_USER_HEIGHT_PARAM,
@@ -42,8 +42,8 @@ namespace Autodesk.Revit.DB
         LEADER_ARROWHEAD, LEADER_OFFSET_SHEET,
         SHEET_WIDTH, SHEET_HEIGHT,
         VIEWPORT_ATTR_SHOW_LABEL = -1005251,
-        // Los números que las tablas de armado del complemento escriben tal cual, por su encabezado.
-        ALL_MODEL_MARK = -1010106, REBAR_ELEM_HOST_MARK = -1154614, REBAR_BAR_DIAMETER = -1017000, REBAR_SHAPE = -1017015,
+        // Los de las tablas de armado, con el número de Revit.
+        ALL_MODEL_MARK = -1001203, REBAR_ELEM_HOST_MARK = -1154614, REBAR_BAR_DIAMETER = -1017000, REBAR_SHAPE = -1017015,
         REBAR_ELEM_LENGTH = -1017016, REBAR_ELEM_QUANTITY_OF_BARS = -1017012, REBAR_ELEM_TOTAL_LENGTH = -1017005,
     }
 
