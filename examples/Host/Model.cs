@@ -21,7 +21,7 @@ public static class Model
 
         var conc = (Material)doc.GetElement(Material.Create(doc, "Concreto f'c 250"));
         conc.MaterialClass = "Concrete";
-        var asset = new StructuralAsset("Concreto 250", StructuralAssetClass.Concrete) { ConcreteCompression = 250 * 98066.5 * 0.09290304 };
+        var asset = new StructuralAsset("Concreto 250", StructuralAssetClass.Concrete) { ConcreteCompression = 250 * 98066.5 * 0.3048 };
         conc.StructuralAssetId = PropertySetElement.Create(doc, asset).Id;
         var acero = (Material)doc.GetElement(Material.Create(doc, "Acero A992"));
         acero.MaterialClass = "Metal";
