@@ -74,7 +74,8 @@ static class Apply
             if (status != TransactionStatus.Committed)
             {
                 res.Errors.Add(new() { Msg = "Revit deshizo la operación (un error impidió guardar los cambios)." });
-                res.Created = res.Deleted = 0;
+                res.Created = res.Deleted = res.Sets = 0;
+                res.Shapes.Clear(); newShapes.Clear(); newBars.Clear();
             }
             else if (quiet.Removed.Count > 0)
             {
