@@ -29,19 +29,22 @@ internal class QuietWarnings : IFailuresPreprocessor
     public FailureProcessingResult PreprocessFailures(FailuresAccessor fa)
     {
         var rebarIds = new List<ElementId>();
+        var removed = new List<string>();
         foreach (var msg in fa.GetFailureMessages())
         {
             if (msg.GetSeverity() == FailureSeverity.Warning) { fa.DeleteWarning(msg); continue; }
             var ids = msg.GetFailingElementIds().Where(id => Who.ContainsKey(id.Value)).ToList();
             if (ids.Count == 0) continue;
-            foreach (var id in ids) if (!rebarIds.Contains(id)) { rebarIds.Add(id); Removed.Add(Who[id.Value] + ": " + msg.GetDescriptionText()); }
+            foreach (var id in ids) if (!rebarIds.Contains(id)) { rebarIds.Add(id); removed.Add(Who[id.Value] + ": " + msg.GetDescriptionText()); }
         }
         if (rebarIds.Count == 0) return FailureProcessingResult.Continue;
         try
         {
+            int bars = 0;
             foreach (var id in rebarIds)   // cuenta barras antes de borrar (una estribera cuenta por su quantity)
-                RemovedBars += (fa.GetDocument().GetElement(id) as Rebar)?.Quantity ?? 1;
+                bars += (fa.GetDocument().GetElement(id) as Rebar)?.Quantity ?? 1;
             fa.DeleteElements(rebarIds);
+            RemovedBars += bars; Removed.AddRange(removed);
         }
         catch { return FailureProcessingResult.Continue; }
         return FailureProcessingResult.ProceedWithCommit;
