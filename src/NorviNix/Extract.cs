@@ -255,7 +255,10 @@ public static class Extract
             var box = el?.get_BoundingBox(null);
             if (box == null) continue;
             double t0 = double.MaxValue, t1 = double.MinValue;
-            foreach (var q in new[] { box.Min, box.Max, new XYZ(box.Min.X, box.Max.Y, 0), new XYZ(box.Max.X, box.Min.Y, 0) })
+            // los vértices del sólido del inserto (su caja alineada a los ejes sale más ancha en un muro diagonal)
+            var corners = Solids(el!).SelectMany(so => so.Edges.Cast<Edge>()).SelectMany(ed => ed.Tessellate()).ToList();
+            if (corners.Count == 0) corners = new() { box.Min, box.Max, new XYZ(box.Min.X, box.Max.Y, 0), new XYZ(box.Max.X, box.Min.Y, 0) };
+            foreach (var q in corners)
             {
                 var v = new XYZ(q.X, q.Y, a.Z) - a;
                 double tt = v.DotProduct(ud); t0 = Math.Min(t0, tt); t1 = Math.Max(t1, tt);

@@ -209,6 +209,24 @@ public class ModelTests
     }
 
     [Fact]
+    public void Extract_measures_the_opening_of_a_diagonal_wall_along_the_wall()
+    {
+        var d = b.Fresh();
+        var m1 = (Wall)b.ByMark("M1");
+        var sym = ((FamilyInstance)new FilteredElementCollector(d).OfCategory(BuiltInCategory.OST_GenericModel).WhereElementIsNotElementType().Single()).Symbol;
+        var wall = Tx(d, () =>
+        {
+            var w = Wall.Create(d, Line.CreateBound(new XYZ(20, 20, 0), new XYZ(40, 40, 0)), m1.WallType.Id, m1.LevelId, 10, 0, false, true);
+            var at = new XYZ(30, 30, 0);
+            var hole = d.Create.NewFamilyInstance(at, sym, w, (Level)d.GetElement(m1.LevelId), StructuralType.NonStructural);
+            ElementTransformUtils.RotateElement(d, hole.Id, Line.CreateBound(at, at + XYZ.BasisZ), Math.PI / 4);
+            return w;
+        });
+        var o = Assert.Single(b.On(() => Extract.FromIds(d, new List<ElementId> { wall.Id }, "2026")).Walls.Single().Openings);
+        Assert.Equal(sym.LookupParameter("Width").AsDouble() * 30.48, o.S1 - o.S0, 6);
+    }
+
+    [Fact]
     public void RebarCommand_hides_and_shows_rebar_and_Rebar3DCommand_makes_it_solid_in_a_3D_view()
     {
         var d = b.Fresh();
