@@ -514,13 +514,13 @@ public static class Extract
             if (depth > 0.1)
                 raw.Add(new[] { Math.Max(0, Math.Min(1, (uu - u0) / L)), Math.Round(depth * FT * 10) / 10 });
         }
-        // Se quitan los puntos intermedios que caen sobre la recta de sus vecinos (±0.5 cm).
+        // Se quitan los puntos intermedios que caen sobre la recta del último punto guardado y el siguiente (±0.5 cm).
         var simple = new List<double[]>();
         for (int i = 0; i < raw.Count; i++)
         {
             if (i > 0 && i < raw.Count - 1)
             {
-                var pa = raw[i - 1]; var pb = raw[i + 1];
+                var pa = simple[^1]; var pb = raw[i + 1];
                 if (Math.Abs(pa[1] + (pb[1] - pa[1]) * (raw[i][0] - pa[0]) / Math.Max(pb[0] - pa[0], 1e-9) - raw[i][1]) < 0.5) continue;
             }
             simple.Add(raw[i]);
