@@ -57,14 +57,14 @@ namespace NorviNix
             cl.Click += (_, __) => w.Close();
             go.Click += (_, __) =>
             {
-                int.TryParse(start.Text, out int s0); int.TryParse(step.Text, out int st); int.TryParse(dig.Text, out int dg);
+                if (!int.TryParse(start.Text, out int s0)) s0 = 1; int.TryParse(step.Text, out int st); int.TryParse(dig.Text, out int dg);
                 try
                 {
                     var (n, skipped) = Tools.SetParams(doc, ids, new Tools.ParamJob
                     {
                         Param = prm.Text, Mode = opts[Math.Max(0, mode.SelectedIndex)],
                         Value = v1.Text, Value2 = v2.Text, From = from.Text,
-                        Start = s0 == 0 ? 1 : s0, Step = st == 0 ? 1 : st, Digits = dg
+                        Start = s0, Step = st == 0 ? 1 : st, Digits = dg
                     });
                     status.Text = $"{n} cambiado(s)" + (skipped > 0 ? $" · {skipped} sin cambiar (no tienen el parámetro, es de solo lectura o el valor no aplica)" : "") + ".";
                 }
