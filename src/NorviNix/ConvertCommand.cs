@@ -62,6 +62,9 @@ public class ConvertCommand : IExternalCommand
             var cache = new Dictionary<string, DB.FamilySymbol>();
             foreach (var (e, kind) in candidates)
             {
+                // cada elemento en su subtransacción: si un paso falla, no queda la copia a medias
+                using var sub = new SubTransaction(doc);
+                sub.Start();
                 try
                 {
                     DB.Element made = kind == "columna" ? (colBase == null ? null : MakeColumn(doc, e, colBase, cache))
@@ -72,9 +75,10 @@ public class ConvertCommand : IExternalCommand
                     if (!string.IsNullOrEmpty(mark)) made.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.Set(mark);
                     CopyMaterial(e, made);
                     doc.Delete(e.Id);
+                    sub.Commit();
                     done++;
                 }
-                catch (Exception ex) { skipped.Add($"{e.Name} ({e.Id.Value}): {ex.Message}"); }
+                catch (Exception ex) { sub.RollBack(); cache.Clear(); skipped.Add($"{e.Name} ({e.Id.Value}): {ex.Message}"); }
             }
             tx.Commit();
         }
