@@ -123,7 +123,7 @@ namespace NorviNix
             if (dt == null)
             {
                 DimensionType src = all.FirstOrDefault();
-                if (src == null) return null;                          // sin estilo lineal no van cotas
+                if (src == null) return null;                          // sin estilo lineal, las cotas van con el tipo por omisión
                 dt = src.Duplicate("Seldezo cm") as DimensionType;
             }
 

@@ -169,9 +169,8 @@ public static partial class Views
             foreach (var h in heads) ra.Append(new Reference(h.g));
             try
             {
-                if (cx.Dim is not null && doc.Create.NewDimension(v, Line.CreateBound(
-                        f.W(heads[0].x - 1, y1),
-                        f.W(heads[^1].x + 1, y1)), ra, cx.Dim) is not null) cx.Res.Dims++;
+                var gl = Line.CreateBound(f.W(heads[0].x - 1, y1), f.W(heads[^1].x + 1, y1));
+                if ((cx.Dim is not null ? doc.Create.NewDimension(v, gl, ra, cx.Dim) : doc.Create.NewDimension(v, gl, ra)) is not null) cx.Res.Dims++;
             }
             catch { }
         }

@@ -112,6 +112,21 @@ public class ViewsTests
     }
 
     [Fact]
+    public void General_section_dimensions_its_grids_even_without_a_linear_dimension_style()
+    {
+        b.Fresh();
+        b.On(() => { using var t = new Transaction(b.Doc, "ejes, sin estilos de cota"); t.Start();
+            foreach (var (n, x) in new[] { ("1", 100.0), ("2", 400.0) }) Grid.Create(b.Doc, Line.CreateBound(new XYZ(x / 30.48, -5, 0), new XYZ(x / 30.48, 20, 0))).Name = n;
+            b.Doc.Delete(new FilteredElementCollector(b.Doc).OfClass(typeof(DimensionType)).ToElementIds()); return t.Commit(); });
+        var r = b.On(() => Views.Run(b.Ui, new ViewRequest { Items = { new ViewItem { Kind = "gsec", Tag = "G", A = new[] { -100, 200, 0.0 }, E = new[] { 600, 200, 0.0 }, D = 300 } } }));
+        Assert.True(r.Ok, string.Join("; ", r.Errors));
+        // la cota de ejes corre en horizontal, de un eje al otro
+        Assert.Contains(300.0, b.On(() => new FilteredElementCollector(b.Doc).OfClass(typeof(Dimension)).Cast<Dimension>()
+            .Where(d => b.Doc.GetElement(d.OwnerViewId).Name == "Seldezo Corte general G" && Math.Abs(((Line)d.Curve).Direction.Z) < 1e-9)
+            .Select(d => Math.Round(((Line)d.Curve).Length * 30.48 - 2 * 30.48, 6)).ToList()));
+    }
+
+    [Fact]
     public void Sheets_numbering_follows_prefix_series_explicit_numbers_and_skips_taken_ones()
     {
         var s = Armed();
