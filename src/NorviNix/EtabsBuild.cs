@@ -415,7 +415,8 @@ namespace NorviNix
             double lip = (st.Tf > 0 ? st.Tf : st.Bf * 0.25) / FT;
             var o = p1 - y * (d / 2.0);
             var solids = new List<Solid>();
-            void Extrude(params CurveLoop[] loops) { try { solids.Add(GeometryCreationUtilities.CreateExtrusionGeometry(loops.ToList(), dir, L)); } catch { } }
+            Exception? failed = null;
+            void Extrude(params CurveLoop[] loops) { try { solids.Add(GeometryCreationUtilities.CreateExtrusionGeometry(loops.ToList(), dir, L)); } catch (Exception ex) { failed = ex; } }
             double h2 = d / 2.0;
             XYZ Pt(double u, double v) => o + x * u + y * v;
             CurveLoop Rect(params double[] uv)
@@ -463,7 +464,7 @@ namespace NorviNix
                                  -bf / 2, h2 - tf, -t / 2, h2 - tf, -t / 2, -h2 + tf, -bf / 2, -h2 + tf));
                     break;
             }
-            if (solids.Count == 0) return null;
+            if (solids.Count == 0) throw failed!;   // la causa llega a las notas del llamador
             var ds = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_StructuralFraming));
             ds.SetShape(solids.Cast<GeometryObject>().ToList());
             try { ds.SetName(st.Name); } catch { }
