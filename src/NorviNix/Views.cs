@@ -165,14 +165,8 @@ public static partial class Views
         double y1 = f.Y0 - 6 * k; // grid-tag row
         if (heads.Count >= 2)
         {
-            var ra = new ReferenceArray();
-            foreach (var h in heads) ra.Append(new Reference(h.g));
-            try
-            {
-                var gl = Line.CreateBound(f.W(heads[0].x - 1, y1), f.W(heads[^1].x + 1, y1));
-                if ((cx.Dim is not null ? doc.Create.NewDimension(v, gl, ra, cx.Dim) : doc.Create.NewDimension(v, gl, ra)) is not null) cx.Res.Dims++;
-            }
-            catch { }
+            var e = new GridDimTarget { cx = cx, doc = doc, v = v };
+            GridDim(heads.Select(h => h.g), Line.CreateBound(f.W(heads[0].x - 1, y1), f.W(heads[^1].x + 1, y1)), ref e);
         }
         var lv = new FilteredElementCollector(doc, v.Id).OfClass(typeof(Level)).Cast<Level>()
             .Where(InViewRange).OrderBy(l0 => l0.Elevation).ToList();
